@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Velvinex.Core.Data;
 using Velvinex.Core.Links;
+using Velvinex.Plugin.Links;
 using UnityEngine;
 
 namespace Velvinex.Plugin.Handling;

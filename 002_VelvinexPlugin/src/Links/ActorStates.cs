@@ -75,6 +75,8 @@ namespace Velvinex.Plugin.Links
                 return Footing.Unconscious;
             }
 
+            if (data.fallSeconds > 0f) return data.isGrounded ? Footing.Falling : Footing.Hanging;
+
             // Vanilla's own climbing flag covers every kind of climbing.
             if (data.isClimbingAnything)
             {

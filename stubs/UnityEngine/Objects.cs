@@ -1,0 +1,199 @@
+// Stand-in for Unity (objects): Object, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+
+    public class Object
+    {
+        private static int _nextId;
+        private int _id = ++_nextId;
+        internal bool _destroyed;
+        private string _name = "";
+
+        public virtual string name { get => _name; set => _name = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => _id;
+        internal void NewId() => _id = ++_nextId;
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = a is null || a._destroyed, bn = b is null || b._destroyed;
+            return an || bn ? an && bn : ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !(o is null) && !o._destroyed;
+        public override bool Equals(object o) => o is Object u ? this == u : o is null && _destroyed;
+        public override int GetHashCode() => _id;
+        public override string ToString() => $"{name} ({GetType().FullName})";
+
+        public static void Destroy(Object obj) => Engine.DestroyLater(obj);
+        public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object obj) => Engine.KeepOnLoad(obj);
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = (T)Engine.Clone(original, parent, true, true, position, rotation);
+            return copy;
+        }
+        public static T FindObjectOfType<T>() where T : Object => Engine.FindAll<T>(false).Find(_ => true);
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindAll<T>(false).ToArray();
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
+    }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> _components = new List<Component>();
+        internal bool _activeSelf = true;
+        internal bool _keep;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            Engine.Register(this);
+            _components.Add(new Transform { _gameObject = this });
+            foreach (Type t in components) AddComponent(t);
+        }
+        internal GameObject(string name, bool bare) { this.name = name; }
+
+        public Transform transform => (Transform)_components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool CompareTag(string t) => tag == t;
+        public bool activeSelf => _activeSelf;
+        public bool activeInHierarchy => !_destroyed && _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value) return;
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            Engine.ActiveChanged(this, was);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            Component c = Engine.Create(type, this);
+            if (c is Transform) return c;
+            _components.Add(c);
+            if (activeInHierarchy) Engine.Activate(c);
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c;
+            return null;
+        }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() { var l = new List<T>(); Collect(l, false, true); return l.ToArray(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive, false); return l.Count > 0 ? l[0] : default; }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive, false); return l.ToArray(); }
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (Component c in t.gameObject._components) if (c is T hit && !c._destroyed) return hit;
+            return default;
+        }
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var l = new List<T>();
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (Component c in t.gameObject._components) if (c is T hit && !c._destroyed) l.Add(hit);
+            return l.ToArray();
+        }
+        private void Collect<T>(List<T> into, bool includeInactive, bool selfOnly)
+        {
+            if (!selfOnly && !includeInactive && !activeInHierarchy) return;
+            foreach (Component c in _components) if (c is T hit && !c._destroyed) into.Add(hit);
+            if (selfOnly) return;
+            foreach (Transform child in transform._children) child.gameObject.Collect(into, includeInactive, false);
+        }
+
+        public static GameObject Find(string name) => Engine.FindAll<GameObject>(false).Find(g => g.name == name);
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            var mesh = new Mesh { name = type.ToString() };
+            mesh.bounds = new Bounds(Vector3.zero, type == PrimitiveType.Capsule ? new Vector3(1, 2, 1) : type == PrimitiveType.Plane ? new Vector3(10, 0, 10) : Vector3.one);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            switch (type)
+            {
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
+            }
+            return go;
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject _gameObject;
+        public GameObject gameObject => _gameObject;
+        public Transform transform => _gameObject.transform;
+        public override string name { get => _gameObject.name; set => _gameObject.name = value; }
+        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
+        public bool CompareTag(string t) => _gameObject.tag == t;
+        public T GetComponent<T>() => _gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool _enabled = true;
+        public bool enabled
+        {
+            get => _enabled;
+            set { if (_enabled == value) return; _enabled = value; Engine.EnabledChanged(this); }
+        }
+        public bool isActiveAndEnabled => _enabled && _gameObject != null && _gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool _awoken, _started, _onEnabled;
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var o = (ScriptableObject)Activator.CreateInstance(type, true);
+            Engine.Send(o, "Awake");
+            Engine.Send(o, "OnEnable");
+            return o;
+        }
+    }
+}

@@ -1,0 +1,202 @@
+// Stand-in for Unity (rendering and audio as data): Shader, Material, renderers, Mesh, Texture2D, Sprite, AudioClip, Animator, Camera.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
+        public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name)
+        {
+            if (!_ids.TryGetValue(name, out int id)) _ids[name] = id = _ids.Count + 1;
+            return id;
+        }
+    }
+
+    public class Material : Object
+    {
+        private Dictionary<int, object> _values = new Dictionary<int, object>();
+        public Shader shader { get; set; }
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            _values = new Dictionary<int, object>(source._values);
+        }
+        public int renderQueue { get; set; } = -1;
+        // The main colour is _BaseColor on the render pipeline's shaders and _Color on the others.
+        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
+        private string MainColor => shader != null && shader.name.StartsWith("Universal Render Pipeline/") ? "_BaseColor" : "_Color";
+        public Texture mainTexture { get => GetValue<Texture>(Shader.PropertyToID("_MainTex")); set => _values[Shader.PropertyToID("_MainTex")] = value; }
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        // Every shader is taken to have the properties a caller sets and the common colour ones.
+        public bool HasProperty(int id) => _values.ContainsKey(id) || id == Shader.PropertyToID("_Color") || id == Shader.PropertyToID("_BaseColor");
+        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
+        public void SetFloat(int id, float v) => _values[id] = v;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int id) => GetValue<float>(id);
+        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
+        public void SetColor(int id, Color c) => _values[id] = c;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
+        public void EnableKeyword(string keyword) => _values[Shader.PropertyToID("keyword:" + keyword)] = true;
+        public void DisableKeyword(string keyword) => _values.Remove(Shader.PropertyToID("keyword:" + keyword));
+        private T GetValue<T>(int id) => _values.TryGetValue(id, out object v) && v is T t ? t : default;
+    }
+
+    public class Renderer : Component
+    {
+        private Material[] _materials = new Material[0];
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
+        // Like Unity, reading material gives this renderer its own copy.
+        public Material material
+        {
+            get
+            {
+                if (_materials.Length > 0 && _materials[0] != null && !_instanced) { _materials[0] = new Material(_materials[0]); _instanced = true; }
+                return sharedMaterial;
+            }
+            set { sharedMaterial = value; _instanced = true; }
+        }
+        private bool _instanced;
+        public Bounds bounds
+        {
+            get
+            {
+                MeshFilter f = GetComponent<MeshFilter>();
+                Bounds b = f != null && f.sharedMesh != null ? f.sharedMesh.bounds : default;
+                return Collider.BoxBounds(transform.TransformPoint(b.center), transform.rotation, Vector3.Scale(b.extents, transform.lossyScale));
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        private Vector3[] _vertices = new Vector3[0];
+        private int[] _triangles = new int[0];
+        public Bounds bounds { get; set; }
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
+        public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
+        public int vertexCount => _vertices.Length;
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => _triangles = t.ToArray();
+        public void SetNormals(List<Vector3> n) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void Clear() { _vertices = new Vector3[0]; _triangles = new int[0]; bounds = default; }
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (Vector3 v in _vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateNormals() { }
+        public void MarkDynamic() { }
+    }
+
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        // Reads the size from the PNG's IHDR chunk (big-endian width and height at bytes 16 and 20).
+        public bool LoadImage(byte[] data)
+        {
+            if (data == null || data.Length < 24 || data[0] != 0x89 || data[1] != (byte)'P' || data[12] != (byte)'I') return false;
+            width = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            return true;
+        }
+        public void Apply() { }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
+            => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+    }
+
+    public sealed class AudioClip : Object
+    {
+        private float[] _data;
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            return true;
+        }
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            return true;
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1;
+        public float pitch { get; set; } = 1;
+        public bool loop { get; set; }
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void PlayOneShot(AudioClip c, float volumeScale = 1) { }
+        public void Stop() => isPlaying = false;
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        public static int StringToHash(string name)
+        {
+            unchecked { int h = (int)2166136261; foreach (char c in name) h = (h ^ c) * 16777619; return h; }
+        }
+        public void SetFloat(int id, float value) => _floats[id] = value;
+        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0;
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public void SetBool(int id, bool value) => _bools[id] = value;
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => Object.FindObjectOfType<Camera>();
+        public float fieldOfView { get; set; } = 60;
+    }
+}
