@@ -140,11 +140,19 @@ public class Character : MonoBehaviour
         data.fallSeconds = Mathf.Max(data.fallSeconds - Time.deltaTime, 0f);
     }
 
-    /// <summary>Only the owner moves its character; the others' positions come from their owners.</summary>
+    /// <summary>
+    /// Only the owner moves its character (the others' positions come from their owners); every character finds
+    /// the ground under its feet.
+    /// </summary>
     private void FixedUpdate()
     {
-        if (!IsLocal) return;
         float dt = Time.fixedDeltaTime;
+        Vector3 feet = transform.position;
+        if (!IsLocal)
+        {
+            SetGrounded(OnGround(feet, feet, out _), dt);
+            return;
+        }
         if (data.isStuck)
         {
             data.avarageVelocity = Vector3.zero;
@@ -153,23 +161,18 @@ public class Character : MonoBehaviour
         Vector3 velocity = data.avarageVelocity;
         if (data.isClimbingAnything) velocity = Vector3.zero;
         else velocity += Physics.gravity * dt;
-        Vector3 feet = transform.position;
         Vector3 next = feet + velocity * dt;
-        bool grounded = false;
-        float reach = StepUp + Mathf.Max(feet.y - next.y, 0f) + GroundProbe;
-        if (velocity.y <= 0f && Physics.Raycast(feet + Vector3.up * StepUp, Vector3.down, out RaycastHit hit, reach,
-                HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.Ignore)
-            && next.y <= hit.point.y + GroundProbe)
+        float groundY = 0f;
+        bool grounded = velocity.y <= 0f && OnGround(feet, next, out groundY);
+        if (grounded)
         {
-            grounded = true;
-            next.y = hit.point.y;
+            next.y = groundY;
             float keep = Mathf.Max(1f - GroundFriction * dt, 0f);
             velocity = new Vector3(velocity.x * keep, 0f, velocity.z * keep);
         }
         transform.position = next;
         data.avarageVelocity = velocity;
-        data.isGrounded = grounded;
-        data.sinceGrounded = grounded ? 0f : data.sinceGrounded + dt;
+        SetGrounded(grounded, dt);
 
         if (data.isClimbing && OutOfStamina())
         {
@@ -181,13 +184,32 @@ public class Character : MonoBehaviour
         if (!grounded && !data.isClimbingAnything && data.sinceGrounded > AirtimeToFall && data.fallSeconds <= 0f)
             Fall(FallAfterAirtime, 0f);
     }
+
+    /// <summary>Terrain under the feet on the way from one point to the next, within a step.</summary>
+    private static bool OnGround(Vector3 feet, Vector3 next, out float groundY)
+    {
+        groundY = next.y;
+        float reach = StepUp + Mathf.Max(feet.y - next.y, 0f) + GroundProbe;
+        if (!Physics.Raycast(feet + Vector3.up * StepUp, Vector3.down, out RaycastHit hit, reach,
+                HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap), QueryTriggerInteraction.Ignore)
+            || next.y > hit.point.y + GroundProbe)
+            return false;
+        groundY = hit.point.y;
+        return true;
+    }
+
+    private void SetGrounded(bool grounded, float dt)
+    {
+        data.isGrounded = grounded;
+        data.sinceGrounded = grounded ? 0f : data.sinceGrounded + dt;
+    }
 }
 
 public class CharacterAfflictions : MonoBehaviour
 {
-    public enum STATUSTYPE { Injury, Electrified, Bleeding }
+    public enum STATUSTYPE { Electrified, Bleeding }
 
-    public float[] currentStatuses = new float[3];
+    public float[] currentStatuses = new float[2];
 
     public float GetCurrentStatus(STATUSTYPE type) => currentStatuses[(int)type];
 

@@ -12,8 +12,8 @@ namespace UnityEngine
     public static class Engine
     {
         private static readonly List<GameObject> _objects = new List<GameObject>();
-        private static readonly List<(Object target, float due)> _pending = new List<(Object, float)>();
-        private static readonly Dictionary<(Type, string, int), MethodInfo> _methods = new Dictionary<(Type, string, int), MethodInfo>();
+        private static readonly List<Object> _pending = new List<Object>();
+        private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
         private static float _fixedAccumulator;
 
         public static void Step(float deltaTime)
@@ -36,14 +36,14 @@ namespace UnityEngine
             GUIHost.BeginPass();
             Broadcast("OnGUI");
             GUIHost.EndPass();
-            FlushDestroys(false);
+            FlushDestroys();
         }
 
         public static void Reset()
         {
             foreach (GameObject go in _objects.ToArray()) if (go.transform.parent is null) DestroyNow(go);
             _objects.Clear();
-            FlushDestroys(true);
+            FlushDestroys();
             _fixedAccumulator = 0;
             Time.Reset();
             Physics.gravity = new Vector3(0, -9.81f, 0);
@@ -74,18 +74,18 @@ namespace UnityEngine
         }
 
         // Messages are found by name on the component's class and its bases, private ones too.
-        internal static void Send(object target, string message, params object[] args)
+        // An exception thrown by a message is logged and the loop goes on, as in Unity.
+        internal static void Send(object target, string message)
         {
             Type type = target.GetType();
-            if (!_methods.TryGetValue((type, message, args.Length), out MethodInfo method))
+            if (!_methods.TryGetValue((type, message), out MethodInfo method))
             {
                 for (Type t = type; t != null && method == null; t = t.BaseType)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.Name == message && m.GetParameters().Length == args.Length) { method = m; break; }
-                _methods[(type, message, args.Length)] = method;
+                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                _methods[(type, message)] = method;
             }
             if (method == null) return;
-            try { method.Invoke(target, args); }
+            try { method.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
@@ -171,18 +171,21 @@ namespace UnityEngine
         internal static void KeepOnLoad(Object obj)
         {
             GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject._keep = true;
+            Transform t = go != null ? go.transform : null;
+            while (t != null && t.parent != null) t = t.parent;
+            if (t != null) t.gameObject._keep = true;
         }
 
-        internal static void DestroyLater(Object obj, float delay = 0)
+        internal static void DestroyLater(Object obj)
         {
-            if (obj) _pending.Add((obj, Time.time + delay));
+            if (obj) _pending.Add(obj);
         }
 
-        private static void FlushDestroys(bool all)
+        private static void FlushDestroys()
         {
-            foreach (var p in _pending.ToArray())
-                if (all || p.due <= Time.time) { _pending.Remove(p); DestroyNow(p.target); }
+            Object[] due = _pending.ToArray();
+            _pending.Clear();
+            foreach (Object obj in due) DestroyNow(obj);
         }
 
         internal static void DestroyNow(Object obj)
@@ -212,11 +215,12 @@ namespace UnityEngine
             else obj._destroyed = true;
         }
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, bool setPose = false, Vector3 pos = default, Quaternion rot = default)
+        internal static Object Clone(Object original, Transform parent)
         {
             if (!(original is GameObject) && !(original is Component))
             {
-                var copy = (Object)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(original, null);
+                var copy = original is Material material ? new Material(material)
+                    : (Object)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(original, null);
                 copy.NewId();
                 copy.name = original.name + "(Clone)";
                 return copy;
@@ -226,17 +230,12 @@ namespace UnityEngine
             GameObject root = CloneTree(source, map);
             var pairs = new List<KeyValuePair<Object, Object>>(map);
             foreach (var pair in pairs)
-                if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map, true);
+                if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map);
             root.name = source.name + "(Clone)";
             Transform rt = root.transform, st = source.transform;
-            if (parent != null)
-            {
-                rt._parent = parent;
-                parent._children.Add(rt);
-                if (worldStays) { rt.position = st.position; rt.rotation = st.rotation; }
-            }
+            // With a parent the local pose is kept; without one the clone takes the original's world pose.
+            if (parent != null) { rt._parent = parent; parent._children.Add(rt); }
             else { rt._localPosition = st.position; rt._localRotation = st.rotation; }
-            if (setPose) { rt.position = pos; rt.rotation = rot; }
             List<GameObject> tree = Subtree(root);
             _objects.AddRange(tree);
             if (root.activeInHierarchy) ActiveChanged(root, false);
@@ -245,7 +244,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, true) { layer = source.layer, tag = source.tag, hideFlags = source.hideFlags, _activeSelf = source._activeSelf };
+            var go = new GameObject(source.name, true) { layer = source.layer, hideFlags = source.hideFlags, _activeSelf = source._activeSelf };
             map[source] = go;
             foreach (Component c in source._components)
             {
@@ -259,7 +258,7 @@ namespace UnityEngine
             }
             var rc = (Transform)go._components[0];
             Transform st = source.transform;
-            if (st is RectTransform srt) CopyFields(srt, rc, map, true);
+            if (st is RectTransform srt) CopyFields(srt, rc, map);
             rc._localPosition = st._localPosition; rc._localRotation = st._localRotation; rc._localScale = st._localScale;
             foreach (Transform child in st._children)
             {
@@ -272,7 +271,7 @@ namespace UnityEngine
 
         // Stand-in engine components copy all their state; script fields follow Unity's serialization:
         // public or [SerializeField], not [NonSerialized] or readonly.
-        private static void CopyFields(object from, object to, Dictionary<Object, Object> map, bool engineLevel)
+        private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {
@@ -321,7 +320,7 @@ namespace UnityEngine
             object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
                 ? Activator.CreateInstance(type, true)
                 : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
-            CopyFields(v, copy, map, false);
+            CopyFields(v, copy, map);
             return copy;
         }
     }
@@ -334,18 +333,14 @@ namespace UnityEngine
     {
         private static float _time, _fixedTime, _deltaTime;
         private static bool _inFixed;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime => 0.02f;
         public static float deltaTime => _inFixed ? fixedDeltaTime : _deltaTime;
-        public static float unscaledDeltaTime => _deltaTime;
         public static float time => _inFixed ? _fixedTime : _time;
-        public static float fixedTime => _fixedTime;
-        public static float unscaledTime => _time;
-        public static float realtimeSinceStartup => _time;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt) { _deltaTime = dt; _time += dt; frameCount++; }
         internal static void BeginFixed() { _inFixed = true; _fixedTime += fixedDeltaTime; }
         internal static void EndFixed() => _inFixed = false;
-        internal static void Reset() { _time = _fixedTime = _deltaTime = 0; frameCount = 0; _inFixed = false; fixedDeltaTime = 0.02f; }
+        internal static void Reset() { _time = _fixedTime = _deltaTime = 0; frameCount = 0; _inFixed = false; }
     }
 
     public static class Screen
@@ -356,9 +351,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
 }

@@ -11,25 +11,7 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent();
     }
 
-    public sealed class GUILayoutOption
-    {
-        internal readonly string kind; internal readonly float value;
-        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
-    }
-
-    public sealed class GUIStyle
-    {
-        public bool wordWrap;
-        public bool richText;
-        public int fontSize;
-        public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { wordWrap = other.wordWrap; richText = other.richText; fontSize = other.fontSize; }
-    }
-
-    public sealed class GUISkin
-    {
-        public GUIStyle label = new GUIStyle(), button = new GUIStyle(), box = new GUIStyle(), textField = new GUIStyle(), window = new GUIStyle();
-    }
+    public sealed class GUILayoutOption { }
 
     /// <summary>One thing an OnGUI pass drew: Label, Box, Button, TextField, Toggle, Window.</summary>
     public readonly struct GUIItem
@@ -83,12 +65,8 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
         public static string tooltip { get; set; } = "";
-        public static Color color { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static GUISkin skin { get; } = new GUISkin();
 
         public static void Label(Rect position, string text) => GUIHost.Record("Label", new GUIContent(text));
-        public static void Label(Rect position, string text, GUIStyle style) => Label(position, text);
         public static void Label(Rect position, GUIContent content) => GUIHost.Record("Label", content);
         public static void Box(Rect position, string text) => GUIHost.Record("Box", new GUIContent(text));
         public static void Box(Rect position, GUIContent content) => GUIHost.Record("Box", content);
@@ -100,17 +78,14 @@ namespace UnityEngine
             return clientRect;
         }
         public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
     }
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float w) => new GUILayoutOption("Width", w);
-        public static GUILayoutOption Height(float h) => new GUILayoutOption("Height", h);
-        public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption("ExpandWidth", e ? 1 : 0);
+        public static GUILayoutOption Width(float w) => new GUILayoutOption();
+        public static GUILayoutOption Height(float h) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options) => GUIHost.Record("Label", new GUIContent(text));
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(text, options);
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUIHost.Record("Label", content);
         public static void Box(string text, params GUILayoutOption[] options) => GUIHost.Record("Box", new GUIContent(text));
         public static bool Button(string text, params GUILayoutOption[] options) { GUIHost.Record("Button", new GUIContent(text)); return GUIHost.Clicked(text); }
@@ -133,11 +108,7 @@ namespace UnityEngine
         }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
     }
 }

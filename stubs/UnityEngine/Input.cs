@@ -29,28 +29,25 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public string path { get; set; }
-        public string overridePath { get; set; }
-        public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
+        public string effectivePath => path;
     }
 
     public sealed class InputAction : IDisposable
     {
         private readonly List<InputBinding> _bindings = new List<InputBinding>();
-        public string name { get; }
-        public bool enabled { get; private set; }
+        private bool _enabled;
         public IReadOnlyList<InputBinding> bindings => _bindings;
 
         public InputAction(string name = null, string binding = null)
         {
-            this.name = name;
             if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
         }
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
-        public void Dispose() => enabled = false;
-        public bool IsPressed() => enabled && Any(InputHost.IsDown);
-        public bool WasPressedThisFrame() => enabled && Any(InputHost.IsDown) && !Any(InputHost.WasDown);
-        public bool WasReleasedThisFrame() => enabled && !Any(InputHost.IsDown) && Any(InputHost.WasDown);
+        public void Enable() => _enabled = true;
+        public void Disable() => _enabled = false;
+        public void Dispose() => _enabled = false;
+        public bool IsPressed() => _enabled && Any(InputHost.IsDown);
+        public bool WasPressedThisFrame() => _enabled && Any(InputHost.IsDown) && !Any(InputHost.WasDown);
+        public bool WasReleasedThisFrame() => _enabled && !Any(InputHost.IsDown) && Any(InputHost.WasDown);
         private bool Any(Func<string, bool> test)
         {
             foreach (InputBinding b in _bindings) if (test(b.effectivePath)) return true;
@@ -61,7 +58,7 @@ namespace UnityEngine.InputSystem
     public static class InputControlPath
     {
         [Flags]
-        public enum HumanReadableStringOptions { None = 0, OmitDevice = 2, UseShortNames = 4 }
+        public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
         // "<Keyboard>/leftShift" reads "Left Shift [Keyboard]", or "Left Shift" with OmitDevice.
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)

@@ -10,20 +10,17 @@ namespace UnityEngine
 
     public struct LayerMask
     {
+        // Unity's built-in layers; any other name gets the next free layer on first use, so every caller agrees.
         private static readonly List<string> _names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        // Unknown names get the next free layer, so every caller agrees on the same index.
         public static int NameToLayer(string name)
         {
+            if (string.IsNullOrEmpty(name)) return -1;
             int i = _names.IndexOf(name);
-            if (i >= 0 || string.IsNullOrEmpty(name)) return string.IsNullOrEmpty(name) ? -1 : i;
+            if (i >= 0) return i;
             if (_names.Count >= 32) return -1;
             _names.Add(name);
             return _names.Count - 1;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < _names.Count ? _names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -40,14 +37,13 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider => _collider;
         public Transform transform => _collider != null ? _collider.transform : null;
-        public Rigidbody rigidbody => _collider != null ? _collider.attachedRigidbody : null;
     }
 
     public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+        internal Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public Bounds bounds { get { Shape(out Vector3 c, out Quaternion r, out Vector3 h); return BoxBounds(c, r, h); } }
 
         // Oriented box shape in world space (centre, rotation, half extents); spheres and capsules override the tests.
@@ -197,16 +193,10 @@ namespace UnityEngine
     {
         private Vector3 _force, _acceleration, _impulse, _velocityChange;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1;
-        public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -218,21 +208,14 @@ namespace UnityEngine
                 default: _velocityChange += force; break;
             }
         }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
 
+        // Semi-implicit Euler: forces and gravity change the velocity, which moves the body. Nothing spins it,
+        // so angular damping is kept as data.
         internal void Integrate(float dt)
         {
-            if (!isKinematic)
-            {
-                Vector3 a = _acceleration + _force / mass + (useGravity ? Physics.gravity : Vector3.zero);
-                Vector3 v = (linearVelocity + a * dt + _impulse / mass + _velocityChange) / (1 + dt * linearDamping);
-                Vector3 w = angularVelocity / (1 + dt * angularDamping);
-                linearVelocity = v; angularVelocity = w;
-                transform.position += v * dt;
-                if (w.sqrMagnitude > 1e-12f) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
-                RestOnStatic();
-            }
+            linearVelocity += (_acceleration + _force / mass + Physics.gravity) * dt + _impulse / mass + _velocityChange;
+            transform.position += linearVelocity * dt;
+            RestOnStatic();
             _force = _acceleration = _impulse = _velocityChange = Vector3.zero;
         }
 
@@ -264,13 +247,13 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         internal static IEnumerable<Collider> Active(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // UseGlobal follows Unity's default setting, which hits triggers.
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Collider c in Engine.FindAll<Collider>(false))
                 if (c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)) yield return c;
         }
@@ -281,10 +264,6 @@ namespace UnityEngine
             => SphereCast(origin, 0, direction, out hitInfo, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => SphereCast(ray.origin, 0, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, 0, direction, maxDistance, layerMask, q, false);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -322,8 +301,6 @@ namespace UnityEngine
                 if ((c.Closest(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             return found.ToArray();
         }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, q).Length > 0;
 
         internal static bool SphereHit(Vector3 c, float r, Vector3 o, Vector3 d, out float t, out Vector3 n)
         {

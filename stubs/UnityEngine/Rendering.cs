@@ -1,4 +1,4 @@
-// Stand-in for Unity (rendering and audio as data): Shader, Material, renderers, Mesh, Texture2D, Sprite, AudioClip, Animator, Camera.
+// Stand-in for Unity (rendering and audio as data): Shader, Material, renderers, Mesh, Texture2D, Sprite, AudioClip, Animator.
 using System;
 using System.Collections.Generic;
 
@@ -22,28 +22,22 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             _values = new Dictionary<int, object>(source._values);
         }
-        public int renderQueue { get; set; } = -1;
         // The main colour is _BaseColor on the render pipeline's shaders and _Color on the others.
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         private string MainColor => shader != null && shader.name.StartsWith("Universal Render Pipeline/") ? "_BaseColor" : "_Color";
-        public Texture mainTexture { get => GetValue<Texture>(Shader.PropertyToID("_MainTex")); set => _values[Shader.PropertyToID("_MainTex")] = value; }
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         // Every shader is taken to have the properties a caller sets and the common colour ones.
         public bool HasProperty(int id) => _values.ContainsKey(id) || id == Shader.PropertyToID("_Color") || id == Shader.PropertyToID("_BaseColor");
+        public void EnableKeyword(string keyword) => _values[Shader.PropertyToID("keyword:" + keyword)] = true;
         public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
         public void SetFloat(int id, float v) => _values[id] = v;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => GetValue<float>(id);
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public void SetColor(int id, Color c) => _values[id] = c;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
-        public void EnableKeyword(string keyword) => _values[Shader.PropertyToID("keyword:" + keyword)] = true;
-        public void DisableKeyword(string keyword) => _values.Remove(Shader.PropertyToID("keyword:" + keyword));
-        private T GetValue<T>(int id) => _values.TryGetValue(id, out object v) && v is T t ? t : default;
     }
 
     public class Renderer : Component
@@ -76,12 +70,10 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -91,11 +83,10 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
-        public int vertexCount => _vertices.Length;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => _triangles = t.ToArray();
-        public void SetNormals(List<Vector3> n) { }
-        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        public Vector3[] normals { get; private set; } = new Vector3[0];
         public void Clear() { _vertices = new Vector3[0]; _triangles = new int[0]; bounds = default; }
         public void RecalculateBounds()
         {
@@ -104,24 +95,15 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
-        public void MarkDynamic() { }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public class Texture : Object
+    public sealed class Texture2D : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    }
-
-    public sealed class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public int width { get; private set; }
+        public int height { get; private set; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
         // Reads the size from the PNG's IHDR chunk (big-endian width and height at bytes 16 and 20).
         public bool LoadImage(byte[] data)
         {
@@ -130,7 +112,6 @@ namespace UnityEngine
             height = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
             return true;
         }
-        public void Apply() { }
     }
 
     public sealed class Sprite : Object
@@ -138,9 +119,8 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+            => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), name = texture != null ? texture.name : "" };
     }
 
     public sealed class AudioClip : Object
@@ -164,39 +144,14 @@ namespace UnityEngine
         }
     }
 
-    public class AudioSource : Behaviour
-    {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1;
-        public float pitch { get; set; } = 1;
-        public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = clip != null;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1) { }
-        public void Stop() => isPlaying = false;
-    }
-
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         public static int StringToHash(string name)
         {
             unchecked { int h = (int)2166136261; foreach (char c in name) h = (h ^ c) * 16777619; return h; }
         }
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-    }
-
-    public class Camera : Behaviour
-    {
-        public static Camera main => Object.FindObjectOfType<Camera>();
-        public float fieldOfView { get; set; } = 60;
     }
 }

@@ -13,23 +13,19 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool IsValid() => name != null;
     }
 
     public static class SceneManager
     {
         private static Scene _active = new Scene { name = "SampleScene" };
-        private static int _loads;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => _active;
 
         internal static void Loaded(string name)
         {
-            _active = new Scene { name = name, buildIndex = ++_loads };
+            _active = new Scene { name = name };
             sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
         }
-        internal static void Reset() { _active = new Scene { name = "SampleScene" }; _loads = 0; sceneLoaded = null; }
+        internal static void Reset() { _active = new Scene { name = "SampleScene" }; sceneLoaded = null; }
     }
 }
 

@@ -12,41 +12,38 @@ namespace UnityEngine.UI
     [RequireRect]
     public abstract class Graphic : Behaviour
     {
+        private static Material _default;
         private Material _material;
         public RectTransform rectTransform => (RectTransform)transform;
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get => _material; set => _material = value; }
-        public void SetAllDirty() { }
+        // Without its own material a graphic uses the default UI material, as in Unity.
+        public Material material
+        {
+            get => _material ?? (_default ??= new Material(Shader.Find("UI/Default")) { name = "Default UI Material" });
+            set => _material = value;
+        }
     }
 
     public class Image : Graphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get; set; } = 1;
         public bool preserveAspect { get; set; }
-    }
-
-    public class RawImage : Graphic
-    {
-        public Texture texture { get; set; }
     }
 
     [RequireRect]
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
-        public float preferredWidth { get; set; } = -1;
-        public float preferredHeight { get; set; } = -1;
     }
 }
 
 namespace TMPro
 {
+    // Low byte: 1 left, 2 centre, 4 right; high byte: 1 top, 2 middle, 4 bottom, 32 midline.
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 8194 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
@@ -62,7 +59,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TMP_SpriteAsset spriteAsset { get; set; }
-        public bool richText { get; set; } = true;
         public Bounds textBounds { get; private set; }
 
         // Placed in the rect by the alignment: left/centre/right and top/middle/bottom.

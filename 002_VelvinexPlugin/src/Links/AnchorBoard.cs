@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Velvinex.Core.Data;
 using Velvinex.Core.Links;
 using Velvinex.Plugin.Visual;
+using Velvinex.Unity;
 using UnityEngine;
 
 namespace Velvinex.Plugin.Links
