@@ -221,24 +221,24 @@ public class PlayerConnectionLog : MonoBehaviour
     }
 }
 
-/// <summary>One slider per room player, made from the first one, one row below the other.</summary>
+/// <summary>One slider per room player, made from the (inactive) slider prefab, one row below the other.</summary>
 public class AudioLevels : MonoBehaviour
 {
     private const float RowHeight = 50f;
 
+    public AudioLevelSlider sliderPrefab;
     public List<AudioLevelSlider> sliders = new List<AudioLevelSlider>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (sliders.Count == 0) return;
+        if (sliderPrefab == null) return;
         Player[] players = PhotonNetwork.PlayerList;
-        AudioLevelSlider first = sliders[0];
         while (sliders.Count < players.Length)
         {
-            AudioLevelSlider slider = Instantiate(first, first.transform.parent);
+            AudioLevelSlider slider = Instantiate(sliderPrefab, sliderPrefab.transform.parent);
             ((RectTransform)slider.transform).anchoredPosition =
-                ((RectTransform)first.transform).anchoredPosition + Vector2.down * RowHeight * sliders.Count;
+                ((RectTransform)sliderPrefab.transform).anchoredPosition + Vector2.down * RowHeight * sliders.Count;
             sliders.Add(slider);
         }
         for (int i = 0; i < sliders.Count; i++)

@@ -116,7 +116,7 @@ public static class PelrirexLevel
         slider.icon = Picture(Ui("VolumeIcon", row, new Vector2(60f, 0f), new Vector2(30f, 30f)), uiMaterial, Color.white);
         Ui("Kick", row, new Vector2(120f, 0f), new Vector2(30f, 30f)).gameObject.AddComponent<KickButton>();
         row.gameObject.SetActive(false);
-        levels.gameObject.AddComponent<AudioLevels>().sliders.Add(slider);
+        levels.gameObject.AddComponent<AudioLevels>().sliderPrefab = slider;
 
         Transform log = Ui("PlayerConnectionLog", canvas, new Vector2(-700f, 300f), new Vector2(400f, 300f));
         Ui("Text", log, Vector2.zero, new Vector2(400f, 300f)).gameObject.AddComponent<TextMeshProUGUI>();
