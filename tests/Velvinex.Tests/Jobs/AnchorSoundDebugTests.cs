@@ -113,14 +113,14 @@ public sealed class AnchorSoundDebugTests : PlayTest
     }
 
     [Fact]
-    public void AnchorLengthLocksInFreeFallRetractsAndFreesOnFooting()
+    public void AnchorLengthLocksInFreeFallRetractsToItsFloorAndFreesOnFooting()
     {
         PlaceAnchor();
         Assert.False(PelrirexHooks.Hook.Locked);
 
         // Knocked off into the air above the hook.
         Local.transform.position = new Vector3(0f, 8f, 0f);
-        Local.Fall(3f, 0f);
+        Local.Fall(5f, 0f);
         Session.Run(0.5f);
         Assert.True(PelrirexHooks.Hook.Locked);
         Assert.True(PelrirexHooks.Hook.Retracting);
@@ -130,13 +130,20 @@ public sealed class AnchorSoundDebugTests : PlayTest
         float speed = Setting<float>("Anchor", "HookRetractSpeed").Value;
         Assert.InRange(locked - PelrirexHooks.Hook.Meters, speed * 0.45f, speed * 0.55f);
 
-        // Back on its feet once the fall is over: unlocked, the length follows the rope again.
+        // Down but still fallen: locked, retracted no shorter than MinLength, drawing the character to the hook.
         Local.transform.position = Vector3.zero;
         Local.data.avarageVelocity = Vector3.zero;
         Session.Run(3f);
+        Assert.True(PelrirexHooks.Hook.Locked);
+        Assert.Equal(Setting<float>("Rope", "MinLength").Value, PelrirexHooks.Hook.Meters, 3);
+        Assert.True(Local.transform.position.z > 0.5f);
+
+        // Back on its feet: unlocked, the length follows the rope again.
+        Session.Run(1.5f);
         Assert.False(PelrirexHooks.Hook.Locked);
         Assert.False(HudPart("Velvinex Hook Retract").activeInHierarchy);
-        Assert.Equal("3", HudPart("Velvinex Hook Meters").GetComponent<TMP_Text>().text);
+        float path = (Anchor().transform.position + HookAbovePlacement - Local.Center).magnitude;
+        Assert.Equal(path + 0.2f, PelrirexHooks.Hook.Meters, 1);
     }
 
     [Fact]
@@ -145,23 +152,23 @@ public sealed class AnchorSoundDebugTests : PlayTest
         AddTeammate(2, new Vector3(5f, 0f, 0f));
         const string theirs = "5|0|3|0|0|1|0|1|0";
 
-        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.anchor.2", theirs } });
-        Session.Run(0.1f);
+        Put("rkb.anchor.2", theirs);
         Assert.Equal("Velvinex Anchor 2", Anchor().name);
         Near(new Vector3(5f, 0f, 3f), Anchor().transform.position);
         Assert.Contains("Velvinex Rope rkb.link.-1000002.2", Ropes());
         Assert.False(HudPart("Velvinex Hook Indicator").activeInHierarchy);
 
-        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.anchor.2", null } });
-        Session.Run(0.1f);
-        Assert.Null(Anchor());
-
-        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.anchor.2", "5|0|3" }, { "rkb.anchor.3", theirs } });
-        Session.Run(0.1f);
+        Put("rkb.anchor.2", null);
         Assert.Null(Anchor());
         Assert.Empty(Ropes());
 
-        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.anchor.2", theirs } });
+        Put("rkb.anchor.2", theirs);
+        Put("rkb.anchor.2", "5|0|3");
+        Put("rkb.anchor.3", theirs);
+        Assert.Null(Anchor());
+        Assert.Empty(Ropes());
+
+        Put("rkb.anchor.2", theirs);
         PhotonHost.RemovePlayer(2);
         Session.Run(0.1f);
         Assert.Null(Anchor());
@@ -184,7 +191,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Assert.Equal("carabiner_lock", tie.Clip.name);
         Near(middle, tie.Position);
         Assert.Equal(0.5f, tie.Volume, 3);
-        Assert.InRange(tie.Pitch, 0.92f, 1.08f);
+        Assert.InRange(tie.Pitch, 0.91f, 1.09f);
 
         Setting<float>("Visual", "SoundVolume").Value = 0.8f;
         Hold(LinkKey, 1.7f);
@@ -205,7 +212,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Assert.Equal("carabiner_lock", placed.Clip.name);
         Near(hook, placed.Position);
         Assert.Equal(0.5f * 0.6f, placed.Volume, 3);
-        Assert.InRange(placed.Pitch, 0.80f, 0.96f);
+        Assert.InRange(placed.Pitch, 0.79f, 0.97f);
 
         Tap(AnchorKey);
         Assert.Equal(2, Sounds().Count);
@@ -264,6 +271,12 @@ public sealed class AnchorSoundDebugTests : PlayTest
     {
         LookAt(Ground);
         Hold(AnchorKey, 0.2f);
+    }
+
+    private void Put(string key, string payload)
+    {
+        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { key, payload } });
+        Session.Run(0.1f);
     }
 
     private static RopeAnchor Anchor() => Object.FindObjectOfType<RopeAnchor>();

@@ -49,14 +49,13 @@ public sealed class LoadAndLinkTests : PlayTest
     private static bool IsTied(string key) =>
         RoomProperties[key] is string payload && payload.Split('|')[1] == "1";
 
-    private static RopeInteractible[] Ropes => Object.FindObjectOfType<PelrirexBack>().GetComponentsInChildren<RopeInteractible>();
-    private static int RopeCount => Ropes.Length;
+    private static int RopeCount => Object.FindObjectOfType<PelrirexBack>().GetComponentsInChildren<RopeInteractible>().Length;
 
     [Fact]
     public void Load_WritesEverySetting_LogsAndPatches_DestroyUnpatches()
     {
         string file = Path.Combine(Session.ConfigFolder, PelrirexPlugin.Guid + ".cfg");
-        string[] fileKeys = File.ReadAllLines(file).Where(l => l.Contains(" = ")).Select(l => l.Split(" = ")[0]).ToArray();
+        string[] fileKeys = File.ReadAllLines(file).Where(l => !l.StartsWith("#") && l.Contains(" = ")).Select(l => l.Split(" = ")[0]).ToArray();
         string[] keys = Config.Keys.Select(k => k.Key).ToArray();
         Assert.Equal(keys.OrderBy(k => k), fileKeys.OrderBy(k => k));
         foreach (PropertyInfo setting in typeof(PelrirexConfig).GetProperties().Where(p => p.Name != "File"))
@@ -98,7 +97,7 @@ public sealed class LoadAndLinkTests : PlayTest
     }
 
     [Fact]
-    public void Load_DriverDisabledAndEnabledAgain_HandlesEachTieOnce()
+    public void Load_DriverReenabledHandlesEachTieOnce_AndSurvivesSceneLoad()
     {
         GameObject driver = Object.FindObjectOfType<PelrirexBack>().gameObject;
         driver.SetActive(false);
@@ -110,6 +109,10 @@ public sealed class LoadAndLinkTests : PlayTest
         Hold(LinkKey, TieSeconds + 0.1f);
         Assert.True(IsTied(Tied12));
         Assert.Equal(1, RopeCount);
+
+        Engine.LoadScene("Next");
+        Session.Run(HostSession.FrameTime);
+        Assert.NotNull(Object.FindObjectOfType<PelrirexBack>());
     }
 
     [Fact]
@@ -211,7 +214,7 @@ public sealed class LoadAndLinkTests : PlayTest
     private void AimAtRope(Character mate) => LookAt(Vector3.Lerp(Local.Center, mate.Center, 0.5f) + Vector3.down * 0.5f);
 
     [Fact]
-    public void Grab_InteractOnAimedRope_GrabsOneAtATime_AndReleases()
+    public void Grab_InteractOnAimedRope_GrabsAndReleases_HeldRopeFirst()
     {
         Character second = TiedMate(2, new Vector3(0f, 0f, 2f));
         Character third = TiedMate(3, new Vector3(2f, 0f, 0f));
@@ -264,7 +267,7 @@ public sealed class LoadAndLinkTests : PlayTest
     [Fact]
     public void Death_HostUntiesAnyDeadPlayersLinks()
     {
-        Character second = TiedMate(2, new Vector3(0f, 0f, 2f));
+        TiedMate(2, new Vector3(0f, 0f, 2f));
         Character third = AddTeammate(3, new Vector3(2f, 0f, 0f));
         PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.link.2.3", "1|1|8589934593|2|1" } });
         Session.Run(HostSession.FrameTime);

@@ -54,6 +54,9 @@ public sealed class SyncTests : PlayTest
     /// <summary>The rope length carried by the last path event: the material of its only chord.</summary>
     private static float SentLength() => ((float[])PathEvents().Last()[2]).Last();
 
+    private string[] Warnings() =>
+        _log.ToString().Split('\n').Where(line => line.Contains("[Warning") && line.Contains("ModVersionCheck")).ToArray();
+
     /// <summary>Leaves, then joins again as the actor into a room that already holds player 2 and the properties.</summary>
     private void Rejoin(int actor, int master, params (string Key, string Value)[] properties)
     {
@@ -71,7 +74,7 @@ public sealed class SyncTests : PlayTest
     {
         AddTeammate(2, new Vector3(4f, 0f, 0f));
         Room(2, Link12, Tied(Tie2, 2));
-        Room(2, End12Of2, Held(Tie2, 1f));
+        Room(2, End12Of2, Held(Tie2, 1f)); // its end key goes with the link key
         Session.Run(0.2f);
         Assert.Equal(new[] { Link12 }, Ropes());
 
@@ -106,7 +109,7 @@ public sealed class SyncTests : PlayTest
         Assert.InRange(sent.Count, 5, 10);
         Assert.All(sent, payload => Assert.Equal(new object[] { Link12, Tie2 }, payload.Take(2)));
         Assert.All(PhotonHost.SentEvents, e => Assert.Equal(Photon.Realtime.ReceiverGroup.Others, e.Options.Receivers));
-        Assert.True(SentLength() < 15f);
+        Assert.True(SentLength() < 15f); // the teammate's reel of 6 has reached the rope
     }
 
     // Job 13: another build in the room is warned in the log and the game's connection log, once.
@@ -123,10 +126,8 @@ public sealed class SyncTests : PlayTest
         Assert.Contains("Player2", message);
         Assert.Contains("1.0.0", message);
         Assert.Single(Warnings());
-        Assert.Equal(Velvinex.Plugin.PelrirexPlugin.Version, PhotonNetwork.LocalPlayer.CustomProperties["rkb.ver"]);
+        Assert.Equal(PelrirexPlugin.Version, PhotonNetwork.LocalPlayer.CustomProperties["rkb.ver"]);
     }
-
-    private string[] Warnings() => _log.ToString().Split('\n').Where(line => line.Contains("[Warning") && line.Contains("ModVersionCheck")).ToArray();
 
     [Fact]
     public void JoinReadsTheRoom_EndsParkedUntilTheirLink_LeavingClears()
@@ -249,5 +250,4 @@ public sealed class SyncTests : PlayTest
         Assert.Equal(2, connectionLog.messages.Count);
         Assert.Equal(2, Warnings().Length);
     }
-
 }

@@ -125,12 +125,12 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Rendering_PaletteSlotsAreUniqueAndFreedOnUntie_TintZeroKeepsTheRopeMaterial()
     {
-        TieTo(2, new Vector3(0f, 0f, 3f));
+        Character two = TieTo(2, new Vector3(0f, 0f, 3f));
         TieTo(3, new Vector3(3f, 0f, 0f));
         AssertPalette(0, RopeColor(Rope(1, 2)));
         AssertPalette(1, RopeColor(Rope(1, 3)));
 
-        LookAt(Character.AllCharacters[1].Center);
+        LookAt(two.Center);
         Hold(LinkKey, Setting<float>("Rope", "UntieHoldSeconds").Value + 0.1f);
         Assert.Null(Rope(1, 2));
         TieTo(4, new Vector3(-3f, 0f, 0f));
@@ -295,7 +295,7 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Badges_OneCarabinerPerLinkOnTheLinkedPlayersRows()
     {
-        TieTo(2, new Vector3(0f, 0f, 3f));
+        Character two = TieTo(2, new Vector3(0f, 0f, 3f));
         TieTo(3, new Vector3(3f, 0f, 0f));
         AddTeammate(4, new Vector3(-3f, 0f, 0f));
         Session.Run(0.1f);
@@ -305,7 +305,7 @@ public sealed class ViewTests : PlayTest
         Assert.Equal(new[] { 1 }, Badges(3));
         Assert.Empty(Badges(4));
 
-        LookAt(Character.AllCharacters[1].Center);
+        LookAt(two.Center);
         Hold(LinkKey, Setting<float>("Rope", "UntieHoldSeconds").Value + 0.1f);
         Assert.Equal(new[] { 1 }, Badges(1));
         Assert.Empty(Badges(2));
@@ -344,6 +344,7 @@ public sealed class ViewTests : PlayTest
     public void ConfigWindow_TogglesAndEnumsApply_BadTextIsRefused_UnappliedEditsDropOnReopen()
     {
         Tap(WindowKey);
+        // The first toggle (EnableKnockdown) and the first enum (SegmentMode), then a float field, in one pass.
         GUIHost.Click("");
         GUIHost.Click("Auto");
         Type(0, "steep");
