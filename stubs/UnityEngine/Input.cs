@@ -60,7 +60,7 @@ namespace UnityEngine.InputSystem
         [Flags]
         public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
-        // "<Keyboard>/leftShift" reads "Left Shift [Keyboard]", or "Left Shift" with OmitDevice.
+        // "<Keyboard>/leftShift" reads "Left Shift [Keyboard]", or "Left Shift" with OmitDevice; "f5" reads "F5".
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)
         {
             if (string.IsNullOrEmpty(path)) return "";
@@ -84,7 +84,7 @@ namespace UnityEngine.InputSystem
             {
                 char c = name[i];
                 if (i == 0) sb.Append(char.ToUpperInvariant(c));
-                else if (char.IsUpper(c) || (char.IsDigit(c) && !char.IsDigit(name[i - 1]))) sb.Append(' ').Append(c);
+                else if (char.IsUpper(c) || (char.IsDigit(c) && i > 1 && !char.IsDigit(name[i - 1]))) sb.Append(' ').Append(c);
                 else sb.Append(c);
             }
             return sb.ToString();

@@ -45,8 +45,8 @@ namespace UnityEngine
         private Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
-        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
-        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { _materials = new[] { value }; _instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set { _materials = (Material[])value.Clone(); _instanced = false; } }
         // Like Unity, reading material gives this renderer its own copy.
         public Material material
         {
@@ -55,7 +55,7 @@ namespace UnityEngine
                 if (_materials.Length > 0 && _materials[0] != null && !_instanced) { _materials[0] = new Material(_materials[0]); _instanced = true; }
                 return sharedMaterial;
             }
-            set { sharedMaterial = value; _instanced = true; }
+            set { _materials = new[] { value }; _instanced = true; }
         }
         private bool _instanced;
         public Bounds bounds

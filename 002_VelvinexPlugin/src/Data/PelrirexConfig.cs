@@ -89,7 +89,7 @@ public sealed class PelrirexConfig : ISegmentSettings
         AnchorMaxPull = file.Bind(AnchorSection, nameof(AnchorMaxPull), 60f, "Предел тяги верёвки к крюку.");
         HookLength = file.Bind(AnchorSection, nameof(HookLength), 10f, "Самая длинная верёвка к своему крюку, м.");
         HookRetractSpeed = file.Bind(AnchorSection, nameof(HookRetractSpeed), 2f,
-            "Скорость, с которой верёвка к крюку выбирается, пока ты идёшь к нему, м/с.");
+            "Скорость, с которой верёвка к крюку выбирается, пока длина заперта (в падении), м/с.");
 
         LinkAimAngle = file.Bind(AimSection, nameof(LinkAimAngle), 15f,
             "Наибольший угол, град., между взглядом и напарником, которого можно пристегнуть.");
@@ -103,7 +103,7 @@ public sealed class PelrirexConfig : ISegmentSettings
             "Встаёшь сразу, если верёвку держит напарник.");
         HangAirTimeCap = file.Bind(RecoverySection, nameof(HangAirTimeCap), 0.5f,
             "Пока верёвка держит тебя в воздухе, время полёта не растёт выше этого, с.");
-        SupportLoadThreshold = file.Bind(RecoverySection, nameof(SupportLoadThreshold), 10f,
+        SupportLoadThreshold = file.Bind(RecoverySection, nameof(SupportLoadThreshold), 5f,
             "Тяга вверх, с которой верёвка держит тебя в воздухе.");
         FreeWhenPulled = file.Bind(RecoverySection, nameof(FreeWhenPulled), true,
             "Тяга напарника вытаскивает из застревания и ослабляет удар током и кровотечение.");

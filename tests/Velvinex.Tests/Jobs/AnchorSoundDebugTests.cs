@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -40,7 +41,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Session.Run(0.2f);
         Assert.Equal("Velvinex Anchor 1", Anchor().name);
         Assert.True(ghost == null);
-        float[] payload = ((string)RoomProperties[OwnAnchorKey]).Split('|').Select(float.Parse).ToArray();
+        float[] payload = ((string)RoomProperties[OwnAnchorKey]).Split('|').Select(part => float.Parse(part, CultureInfo.InvariantCulture)).ToArray();
         Near(Ground, new Vector3(payload[0], payload[1], payload[2]));
         Assert.Contains("Velvinex Rope rkb.link.-1000001.1", Ropes());
         Assert.True(HudPart("Velvinex Hook Indicator").activeInHierarchy);

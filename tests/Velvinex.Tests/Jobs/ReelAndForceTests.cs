@@ -24,12 +24,12 @@ public sealed class ReelAndForceTests : PlayTest
     private const string MateEnd = "rkb.end.1.2.2";
 
     /// <summary>A teammate at the point ties to the local player; its own end held with that reel when given.</summary>
-    private Character TiedTeammate(Vector3 at, float? mateReel = null, int actor = 2)
+    private Character TiedTeammate(Vector3 at, float? mateReel = null)
     {
-        Character mate = AddTeammate(actor, at);
-        Hashtable tie = new Hashtable { { "rkb.link.1." + actor, $"1|1|77|{actor}|1" } };
-        if (mateReel.HasValue) tie["rkb.end.1." + actor + "." + actor] = "1|77|1|" + mateReel.Value.ToString(CultureInfo.InvariantCulture);
-        PhotonHost.SetRoomPropertiesAs(actor, tie);
+        Character mate = AddTeammate(2, at);
+        Hashtable tie = new Hashtable { { Link, "1|1|77|2|1" } };
+        if (mateReel.HasValue) tie[MateEnd] = "1|77|1|" + mateReel.Value.ToString(CultureInfo.InvariantCulture);
+        PhotonHost.SetRoomPropertiesAs(2, tie);
         Session.Run(0.2f);
         return mate;
     }
