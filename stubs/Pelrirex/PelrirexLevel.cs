@@ -100,13 +100,11 @@ public static class PelrirexLevel
         Picture(Ui("Icon", gauge, new Vector2(-170f, 0f), new Vector2(30f, 30f)), uiMaterial, Color.white);
         gui.ui_rope = gauge.gameObject.AddComponent<UI_Rope>();
         gui.ui_rope.rope = Picture(Ui("Rope", gauge, Vector2.zero, new Vector2(300f, 20f)), gaugeMaterial, Color.white);
-        gui.ui_rope.rope.type = Image.Type.Filled;
         gui.ui_rope.ropeEnd = Picture(Ui("RopeEnd", gauge, Vector2.zero, new Vector2(20f, 30f)), gaugeMaterial, Color.white);
 
         Transform progress = Ui("UseItemProgress", canvas, Vector2.zero, new Vector2(60f, 60f));
         UI_UseItemProgress useItem = progress.gameObject.AddComponent<UI_UseItemProgress>();
         useItem.fill = Picture(Ui("Fill", progress, Vector2.zero, new Vector2(60f, 60f)), uiMaterial, Color.white);
-        useItem.fill.type = Image.Type.Filled;
 
         Transform levels = Ui("AudioLevels", canvas, new Vector2(700f, 300f), new Vector2(300f, 400f));
         Transform row = Ui("AudioLevelSlider", levels, Vector2.zero, new Vector2(300f, 40f));

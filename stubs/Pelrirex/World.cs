@@ -87,16 +87,14 @@ public class SFX_Player : MonoBehaviour
 {
     public readonly struct Played
     {
-        public Played(SFX_Instance sound, AudioClip clip, Vector3 position, float volume, float pitch)
+        public Played(AudioClip clip, Vector3 position, float volume, float pitch)
         {
-            Sound = sound;
             Clip = clip;
             Position = position;
             Volume = volume;
             Pitch = pitch;
         }
 
-        public SFX_Instance Sound { get; }
         public AudioClip Clip { get; }
         public Vector3 Position { get; }
         public float Volume { get; }
@@ -118,6 +116,6 @@ public class SFX_Player : MonoBehaviour
         AudioClip clip = sfx.clips != null && sfx.clips.Length > 0 ? sfx.clips[Random.Next(sfx.clips.Length)] : null;
         float volume = settings.volume * (1f - settings.volume_Variation * (float)Random.NextDouble());
         float pitch = settings.pitch + settings.pitch_Variation * (2f * (float)Random.NextDouble() - 1f);
-        played.Add(new Played(sfx, clip, position, volume, pitch));
+        played.Add(new Played(clip, position, volume, pitch));
     }
 }

@@ -29,14 +29,10 @@ namespace ExitGames.Client.Photon
     {
         public byte Code { get; internal set; }
         public object CustomData { get; internal set; }
-        /// <summary>The actor number of the player who raised the event.</summary>
-        public int Sender { get; internal set; }
     }
 
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others }
+    public enum RpcTarget { All }
 
     public static class PhotonNetwork
     {
@@ -35,7 +35,7 @@ namespace Photon.Pun
 
         public static void RemoveCallbackTarget(object target) => Targets.Remove(target);
 
-        /// <summary>Recorded for the host as sent to the others; delivered here too when sent to All.</summary>
+        /// <summary>Recorded for the host as sent to the others.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (!InRoom)
@@ -44,12 +44,6 @@ namespace Photon.Pun
             }
 
             PhotonHost.SentEvents.Add((eventCode, eventContent, raiseEventOptions));
-            if (raiseEventOptions.Receivers == ReceiverGroup.All)
-            {
-                EventData data = new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber };
-                Raise<IOnEventCallback>(target => target.OnEvent(data));
-            }
-
             return true;
         }
 
@@ -78,14 +72,9 @@ namespace Photon.Pun
     {
         public Player Owner { get; set; }
 
-        /// <summary>Calls the method of that name on the view's components, here only for All.</summary>
+        /// <summary>Calls the method of that name on the view's components.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target != RpcTarget.All)
-            {
-                return;
-            }
-
             foreach (MonoBehaviour component in GetComponents<MonoBehaviour>())
             {
                 MethodInfo method = component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -209,7 +198,7 @@ namespace Photon.Pun
         {
             if (PhotonNetwork.InRoom)
             {
-                EventData data = new EventData { Code = code, CustomData = content, Sender = actor };
+                EventData data = new EventData { Code = code, CustomData = content };
                 PhotonNetwork.Raise<IOnEventCallback>(target => target.OnEvent(data));
             }
         }

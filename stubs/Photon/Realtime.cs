@@ -6,7 +6,7 @@ using Photon.Pun;
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions
     {
@@ -67,8 +67,6 @@ namespace Photon.Realtime
 
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber} '{NickName}'";
     }
 
     public class Room

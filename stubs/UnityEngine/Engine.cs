@@ -56,7 +56,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in _objects.ToArray())
                 if (go.transform.parent is null && !go._keep) DestroyNow(go);
-            SceneManager.Loaded(name);
+            SceneManager.Loaded();
         }
 
         internal static void Register(GameObject go) => _objects.Add(go);

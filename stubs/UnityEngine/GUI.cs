@@ -7,8 +7,7 @@ namespace UnityEngine
     {
         public string text, tooltip;
         public GUIContent(string text, string tooltip = "") { this.text = text; this.tooltip = tooltip; }
-        public GUIContent() : this("") { }
-        public static GUIContent none => new GUIContent();
+        public static GUIContent none => new GUIContent("");
     }
 
     public sealed class GUILayoutOption { }
@@ -67,10 +66,7 @@ namespace UnityEngine
         public static string tooltip { get; set; } = "";
 
         public static void Label(Rect position, string text) => GUIHost.Record("Label", new GUIContent(text));
-        public static void Label(Rect position, GUIContent content) => GUIHost.Record("Label", content);
-        public static void Box(Rect position, string text) => GUIHost.Record("Box", new GUIContent(text));
         public static void Box(Rect position, GUIContent content) => GUIHost.Record("Box", content);
-        public static bool Button(Rect position, string text) { GUIHost.Record("Button", new GUIContent(text)); return GUIHost.Clicked(text); }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
             GUIHost.Record("Window", new GUIContent(text));
@@ -87,9 +83,7 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) => GUIHost.Record("Label", new GUIContent(text));
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUIHost.Record("Label", content);
-        public static void Box(string text, params GUILayoutOption[] options) => GUIHost.Record("Box", new GUIContent(text));
         public static bool Button(string text, params GUILayoutOption[] options) { GUIHost.Record("Button", new GUIContent(text)); return GUIHost.Clicked(text); }
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) { GUIHost.Record("Button", content); return GUIHost.Clicked(content.text); }
         public static string TextField(string text, params GUILayoutOption[] options)
         {
             text = GUIHost.Field(text);
@@ -100,11 +94,6 @@ namespace UnityEngine
         {
             GUIHost.Record("Toggle", new GUIContent(text));
             return GUIHost.Clicked(text) ? !value : value;
-        }
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options)
-        {
-            GUIHost.Record("Toggle", content);
-            return GUIHost.Clicked(content.text) ? !value : value;
         }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }

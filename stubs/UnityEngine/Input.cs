@@ -28,8 +28,7 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
-        public string path { get; set; }
-        public string effectivePath => path;
+        public string effectivePath { get; internal set; }
     }
 
     public sealed class InputAction : IDisposable
@@ -40,7 +39,7 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string name = null, string binding = null)
         {
-            if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
+            if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { effectivePath = binding });
         }
         public void Enable() => _enabled = true;
         public void Disable() => _enabled = false;

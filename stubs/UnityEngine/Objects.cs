@@ -7,7 +7,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Capsule }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -49,7 +49,6 @@ namespace UnityEngine
         internal bool _activeSelf = true;
         internal bool _keep;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -82,45 +81,26 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type)
+        public T GetComponent<T>()
         {
-            foreach (Component c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { var l = new List<T>(); Collect(l, false, true); return l.ToArray(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive, false); return l.Count > 0 ? l[0] : default; }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive, false); return l.ToArray(); }
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    foreach (Component c in t.gameObject._components) if (c is T hit && !c._destroyed) return hit;
+            foreach (Component c in _components) if (c is T hit && !c._destroyed) return hit;
             return default;
         }
-        private void Collect<T>(List<T> into, bool includeInactive, bool selfOnly)
+        public T GetComponentInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive); return l.Count > 0 ? l[0] : default; }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { var l = new List<T>(); Collect(l, includeInactive); return l.ToArray(); }
+        private void Collect<T>(List<T> into, bool includeInactive)
         {
-            if (!selfOnly && !includeInactive && !activeInHierarchy) return;
+            if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in _components) if (c is T hit && !c._destroyed) into.Add(hit);
-            if (selfOnly) return;
-            foreach (Transform child in transform._children) child.gameObject.Collect(into, includeInactive, false);
+            foreach (Transform child in transform._children) child.gameObject.Collect(into, includeInactive);
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            var mesh = new Mesh { name = type.ToString() };
-            mesh.bounds = new Bounds(Vector3.zero, type == PrimitiveType.Capsule ? new Vector3(1, 2, 1) : type == PrimitiveType.Plane ? new Vector3(10, 0, 10) : Vector3.one);
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, new Vector3(1, 2, 1)) };
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            switch (type)
-            {
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
+            go.AddComponent<CapsuleCollider>();
             return go;
         }
     }
@@ -132,11 +112,22 @@ namespace UnityEngine
         public Transform transform => _gameObject.transform;
         public override string name { get => _gameObject.name; set => _gameObject.name = value; }
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>()
+        {
+            var l = new List<T>();
+            foreach (Component c in _gameObject._components) if (c is T hit && !c._destroyed) l.Add(hit);
+            return l.ToArray();
+        }
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (Component c in t.gameObject._components) if (c is T hit && !c._destroyed) return hit;
+            return default;
+        }
     }
 
     public class Behaviour : Component
@@ -156,10 +147,9 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var o = (ScriptableObject)Activator.CreateInstance(type, true);
+            var o = (T)Activator.CreateInstance(typeof(T), true);
             Engine.Send(o, "Awake");
             Engine.Send(o, "OnEnable");
             return o;

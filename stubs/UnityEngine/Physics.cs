@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum ForceMode { Force = 0, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None, Interpolate }
 
     public struct LayerMask
     {
@@ -36,13 +36,10 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => _collider;
-        public Transform transform => _collider != null ? _collider.transform : null;
     }
 
     public abstract class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         internal Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public Bounds bounds { get { Shape(out Vector3 c, out Quaternion r, out Vector3 h); return BoxBounds(c, r, h); } }
 
@@ -86,7 +83,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!enabled || !Cast(ray.origin, ray.direction, 0, out float t, out Vector3 n) || t > maxDistance) return false;
+            if (!Cast(ray.origin, ray.direction, 0, out float t, out Vector3 n) || t > maxDistance) return false;
             hitInfo = new RaycastHit { _collider = this, point = ray.GetPoint(t), normal = n, distance = t };
             return true;
         }
@@ -191,7 +188,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        private Vector3 _force, _acceleration, _impulse, _velocityChange;
+        private Vector3 _force, _acceleration;
         public Vector3 linearVelocity { get; set; }
         public float mass { get; set; } = 1;
         public float angularDamping { get; set; } = 0.05f;
@@ -204,8 +201,6 @@ namespace UnityEngine
             {
                 case ForceMode.Force: _force += force; break;
                 case ForceMode.Acceleration: _acceleration += force; break;
-                case ForceMode.Impulse: _impulse += force; break;
-                default: _velocityChange += force; break;
             }
         }
 
@@ -213,10 +208,10 @@ namespace UnityEngine
         // so angular damping is kept as data.
         internal void Integrate(float dt)
         {
-            linearVelocity += (_acceleration + _force / mass + Physics.gravity) * dt + _impulse / mass + _velocityChange;
+            linearVelocity += (_acceleration + _force / mass + Physics.gravity) * dt;
             transform.position += linearVelocity * dt;
             RestOnStatic();
-            _force = _acceleration = _impulse = _velocityChange = Vector3.zero;
+            _force = _acceleration = Vector3.zero;
         }
 
         // Not a solver: the body's colliders are pushed out of static colliders and lose the velocity into them.
@@ -224,12 +219,11 @@ namespace UnityEngine
         {
             foreach (Collider own in GetComponentsInChildren<Collider>())
             {
-                if (!own.enabled || own.isTrigger) continue;
                 Vector3 a, b; float r;
                 if (own is CapsuleCollider cap) cap.Segment(out a, out b, out r);
                 else if (own is SphereCollider sph) { a = b = sph.transform.TransformPoint(sph.center); r = sph.WorldRadius; }
                 else { own.Shape(out a, out _, out Vector3 h); b = a; r = Math.Min(h.x, Math.Min(h.y, h.z)); }
-                foreach (Collider other in Physics.Active(~0, QueryTriggerInteraction.Ignore))
+                foreach (Collider other in Physics.Active(~0))
                 {
                     if (other.attachedRigidbody != null) continue;
                     Vector3 s = (a + b) * 0.5f, q = s;
@@ -250,40 +244,35 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
 
-        internal static IEnumerable<Collider> Active(int mask, QueryTriggerInteraction q)
+        // Nothing here is a trigger, so the trigger setting of a query changes nothing.
+        internal static IEnumerable<Collider> Active(int mask)
         {
-            // UseGlobal follows Unity's default setting, which hits triggers.
-            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Collider c in Engine.FindAll<Collider>(false))
-                if (c.enabled && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)) yield return c;
+                if ((mask & (1 << c.gameObject.layer)) != 0) yield return c;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => SphereCast(origin, 0, direction, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, 0, ray.direction, out hitInfo, maxDistance, layerMask, q);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            RaycastHit[] hits = Sweep(origin, radius, direction, maxDistance, layerMask, q, false);
+            RaycastHit[] hits = Sweep(origin, radius, direction, maxDistance, layerMask, false);
             hitInfo = hits.Length > 0 ? hits[0] : default;
             return hits.Length > 0;
         }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
         // As in Unity, colliders the sphere already overlaps come first with distance 0, point zero and the normal against the sweep.
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Sweep(origin, radius, direction, maxDistance, layerMask, q, radius > 0);
+            => Sweep(origin, radius, direction, maxDistance, layerMask, radius > 0);
 
         // Hits sorted nearest first; a ray or single cast starting inside a collider does not hit it.
-        private static RaycastHit[] Sweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, bool overlaps)
+        private static RaycastHit[] Sweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, bool overlaps)
         {
             var hits = new List<RaycastHit>();
             Vector3 d = direction.normalized;
             if (d == Vector3.zero) return hits.ToArray();
-            foreach (Collider c in Active(layerMask, q))
+            foreach (Collider c in Active(layerMask))
             {
                 if (overlaps && (c.Closest(origin) - origin).sqrMagnitude <= radius * radius)
                     hits.Add(new RaycastHit { _collider = c, normal = -d });
@@ -297,7 +286,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var found = new List<Collider>();
-            foreach (Collider c in Active(layerMask, q))
+            foreach (Collider c in Active(layerMask))
                 if ((c.Closest(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             return found.ToArray();
         }

@@ -26,15 +26,13 @@ namespace UnityEngine
             _values = new Dictionary<int, object>(source._values);
         }
         // The main colour is _BaseColor on the render pipeline's shaders and _Color on the others.
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
+        public Color color { get => GetColor(MainColor); set => SetColor(Shader.PropertyToID(MainColor), value); }
         private string MainColor => shader != null && shader.name.StartsWith("Universal Render Pipeline/") ? "_BaseColor" : "_Color";
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         // Every shader is taken to have the properties a caller sets and the common colour ones.
         public bool HasProperty(int id) => _values.ContainsKey(id) || id == Shader.PropertyToID("_Color") || id == Shader.PropertyToID("_BaseColor");
         public void EnableKeyword(string keyword) => _values[Shader.PropertyToID("keyword:" + keyword)] = true;
-        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
-        public void SetFloat(int id, float v) => _values[id] = v;
-        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
+        public void SetFloat(string name, float v) => _values[Shader.PropertyToID(name)] = v;
         public void SetColor(int id, Color c) => _values[id] = c;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => _values.TryGetValue(id, out object v) && v is Color c ? c : Color.white;
@@ -58,15 +56,6 @@ namespace UnityEngine
             set { _materials = new[] { value }; _instanced = true; }
         }
         private bool _instanced;
-        public Bounds bounds
-        {
-            get
-            {
-                MeshFilter f = GetComponent<MeshFilter>();
-                Bounds b = f != null && f.sharedMesh != null ? f.sharedMesh.bounds : default;
-                return Collider.BoxBounds(transform.TransformPoint(b.center), transform.rotation, Vector3.Scale(b.extents, transform.lossyScale));
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -79,15 +68,14 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
-        private int[] _triangles = new int[0];
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => _triangles = t.ToArray();
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public Vector3[] normals { get; private set; } = new Vector3[0];
-        public void Clear() { _vertices = new Vector3[0]; _triangles = new int[0]; bounds = default; }
+        public int[] triangles { get; private set; } = new int[0];
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        // Normals are not kept: nothing is lit.
+        public void SetNormals(List<Vector3> n) { }
+        public void Clear() { _vertices = new Vector3[0]; triangles = new int[0]; bounds = default; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -116,30 +104,19 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), name = texture != null ? texture.name : "" };
+            => new Sprite { name = texture != null ? texture.name : "" };
     }
 
     public sealed class AudioClip : Object
     {
         private float[] _data;
-        public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, channels = channels, _data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }

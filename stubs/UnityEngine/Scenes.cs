@@ -8,24 +8,16 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {
-        private static Scene _active = new Scene { name = "SampleScene" };
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        internal static void Loaded(string name)
-        {
-            _active = new Scene { name = name };
-            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
-        }
-        internal static void Reset() { _active = new Scene { name = "SampleScene" }; sceneLoaded = null; }
+        internal static void Loaded() => sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
+        internal static void Reset() => sceneLoaded = null;
     }
 }
 

@@ -36,7 +36,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, _parent)) return;
@@ -75,7 +74,7 @@ namespace UnityEngine
 
         public void Rotate(Vector3 euler, Space space = Space.Self)
         {
-            Quaternion q = Quaternion.Euler(euler);
+            Quaternion q = Quaternion.Euler(euler.x, euler.y, euler.z);
             if (space == Space.Self) localRotation = _localRotation * q;
             else rotation = q * rotation;
         }

@@ -27,9 +27,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
         public float fillAmount { get; set; } = 1;
         public bool preserveAspect { get; set; }
     }
@@ -43,9 +41,9 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    // Low byte: 1 left, 2 centre, 4 right; high byte: 1 top, 2 middle, 4 bottom, 32 midline.
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 8194 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+    // Low byte: 1 left, 2 centre; high byte: 1 top, 2 middle.
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
     public sealed class TMP_FontAsset : Object { }
     public sealed class TMP_SpriteAsset : Object { }
@@ -61,14 +59,14 @@ namespace TMPro
         public TMP_SpriteAsset spriteAsset { get; set; }
         public Bounds textBounds { get; private set; }
 
-        // Placed in the rect by the alignment: left/centre/right and top/middle/bottom.
+        // Placed in the rect by the alignment: top-left or centred.
         public void ForceMeshUpdate()
         {
             Vector2 size = Measure();
             Rect r = rectTransform.rect;
             int h = (int)alignment & 0xFF, v = (int)alignment & 0xFF00;
-            float x = h == 1 ? r.xMin + size.x / 2 : h == 4 ? r.xMax - size.x / 2 : r.center.x;
-            float y = v == 256 ? r.yMax - size.y / 2 : v == 1024 ? r.yMin + size.y / 2 : r.center.y;
+            float x = h == 1 ? r.xMin + size.x / 2 : r.center.x;
+            float y = v == 256 ? r.yMax - size.y / 2 : r.center.y;
             textBounds = new Bounds(new Vector3(x, y, 0), new Vector3(size.x, size.y, 0));
         }
 

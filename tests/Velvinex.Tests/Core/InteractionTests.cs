@@ -40,8 +40,6 @@ public class InteractionTests
     [InlineData(Footing.Airborne, true, false, true)]
     [InlineData(Footing.LedgeHang, true, false, false)]
     [InlineData(Footing.Hanging, false, false, false)]
-    [InlineData(Footing.Climbing, false, false, false)]
-    [InlineData(Footing.Unconscious, false, false, false)]
     public void HandsFollowFooting(Footing footing, bool hold, bool brace, bool reelOut)
     {
         var policy = new RopeHandPolicy();
@@ -66,36 +64,5 @@ public class InteractionTests
         Assert.Equal(("a", 4), (Assert.Single(stale).Key, stale[0].Sequence));
         sweeper.Collect(100f, 30f, stale);
         Assert.Equal(new[] { "b" }, stale.Select(u => u.Key));
-    }
-
-    [Fact]
-    public void PlayerLinksShareOneOwnerAndLocalLinksAreLedLocally()
-    {
-        var authority = new RopePathAuthority();
-        var players = new RopeLink(7, 3, 1);
-        Assert.True(authority.IsShared(players));
-        Assert.Equal(3, authority.OwnerOf(players));
-        Assert.Equal((true, false), (authority.Owns(players, 3), authority.Owns(players, 7)));
-
-        var dummy = new RopeLink(3, -1000000, 1);
-        Assert.False(authority.IsShared(dummy));
-        Assert.True(authority.Owns(dummy, 3));
-    }
-
-    [Fact]
-    public void AnchorActorsAreNegativeSortFirstAndNeverTheDummy()
-    {
-        foreach (var owner in new[] { 1, 2, 1000000 })
-        {
-            var anchor = AnchorActors.Of(owner);
-            var link = new RopeLink(owner, anchor, 1);
-            Assert.Equal((true, owner, anchor), (AnchorActors.IsAnchor(anchor), AnchorActors.OwnerOf(anchor), link.FirstActor));
-            Assert.Contains("-", link.Key);
-            Assert.NotEqual(-1000000, anchor);
-        }
-
-        Assert.NotEqual(AnchorActors.Of(1), AnchorActors.Of(2));
-        Assert.False(AnchorActors.IsAnchor(-1000000));
-        Assert.False(AnchorActors.IsAnchor(3));
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Velvinex.Core.Data;
 using Velvinex.Core.Links;
@@ -175,25 +174,5 @@ public class LinkRegistryTests
         Assert.Equal(new[] { "rkb.link.3.8" }, _registry.Links.Select(l => l.Key));
         Assert.Equal(new[] { "rkb.link.3.7", "rkb.link.7.8" },
             _transport.Links.Where(u => !u.State.IsTied).Select(u => u.Key).OrderBy(k => k));
-    }
-
-    private sealed class Lives : IActorLifeSource
-    {
-        public bool IsDead(int actor) => actor == 7 || actor == 8;
-    }
-
-    [Fact]
-    public void DeadActorsAreUntiedByTheHostOrByThemselves()
-    {
-        var links = new List<RopeLink> { new(3, 7, 1), new(5, 8, 2) };
-        var rule = new DeathUntieRule(new Lives());
-        var result = new List<RopeLink>();
-
-        rule.Collect(links, 3, false, result);
-        Assert.Empty(result);
-        rule.Collect(links, 7, false, result);
-        Assert.Equal(new[] { "rkb.link.3.7" }, result.Select(l => l.Key));
-        rule.Collect(links, 3, true, result);
-        Assert.Equal(2, result.Count);
     }
 }

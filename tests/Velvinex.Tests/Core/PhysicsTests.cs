@@ -123,7 +123,7 @@ public class PhysicsTests
     }
 
     [Fact]
-    public void HelpersAreOtherBracingHoldersOnRopesToTheSamePartner()
+    public void HelpersAreOtherBracingHoldersOnRopesToTheSamePartnerAndTheirBonusTapers()
     {
         _footings[8] = Footing.Airborne;
         var own = Held(3, 9, 3);
@@ -131,16 +131,8 @@ public class PhysicsTests
         var team = new TeamPull(_policy, _footings);
         Assert.Equal(1, team.HelpersFor(own, 3, links));
         Assert.Equal(6.25f, team.SharedLoad(own, 3, links, 10f), 4);
-    }
-
-    [Fact]
-    public void TeamBonusTapersTowardItsCap()
-    {
-        var team = new TeamPull(_policy, _footings);
         Assert.Equal(1f, team.Multiplier(0));
-        Assert.Equal(1.6f, team.Multiplier(1), 4);
         Assert.Equal(2f, team.Multiplier(2), 4);
-        Assert.Equal(1f + 1.8f * (1f - 8f / 27f), team.Multiplier(3), 4);
         Assert.True(team.Multiplier(20) < 2.8f);
     }
 

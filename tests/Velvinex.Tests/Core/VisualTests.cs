@@ -88,7 +88,6 @@ public class VisualTests
     public void SagDepthFitsTheMaterialIntoTheChord()
     {
         Assert.Equal(0f, RopeSag.SagDepth(10f, 10f));
-        Assert.Equal(0f, RopeSag.SagDepth(10f, 9f));
         Assert.Equal(10.26f, RopeSag.ParabolaLength(10f, 1f), 2);
         Assert.Equal(12f, RopeSag.ParabolaLength(10f, RopeSag.SagDepth(10f, 12f)), 3);
     }

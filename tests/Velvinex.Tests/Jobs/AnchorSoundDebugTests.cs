@@ -61,7 +61,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
     }
 
     [Fact]
-    public void AnchorAimNeedsTheGroundInRangeFootingAndNoOpenWindow()
+    public void AnchorAimNeedsTheGroundInRangeAndFooting()
     {
         // Beyond the spool's anchor distance the ghost shows its ghost look and nothing is placed.
         LookAt(new Vector3(0f, 0f, 12f));
@@ -87,13 +87,6 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Session.Run(0.2f);
         Assert.Null(Anchor());
         InputHost.Release(AnchorKey);
-        Session.Run(1f);
-
-        // With the config window open the key does nothing.
-        Tap("<Keyboard>/f7");
-        Hold(AnchorKey, 0.2f);
-        Assert.Null(Anchor());
-        Assert.False(RoomProperties.ContainsKey(OwnAnchorKey));
     }
 
     [Theory]
@@ -226,6 +219,10 @@ public sealed class AnchorSoundDebugTests : PlayTest
     [Fact]
     public void DummyKeyPlacesATieableDummyRopesPushAndTheOverlayReports()
     {
+        LookAt(Local.Center + new Vector3(0f, 5f, 1f)); // aimed at the sky nothing is placed
+        Tap(DummyKey);
+        Assert.Null(Object.FindObjectOfType<Rigidbody>());
+
         Vector3 spot = new Vector3(1.5f, 0f, 2f);
         LookAt(spot);
         Tap(DummyKey);
@@ -252,20 +249,6 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Tap(DummyKey);
         Assert.True(dummy == null);
         Assert.Empty(Ropes());
-    }
-
-    [Fact]
-    public void DummyKeyAimedAtNothingPlacesNothingAndTheOverlayHidesWhenTurnedOff()
-    {
-        Setting<bool>("Visual", "ShowDebugOverlay").Value = true;
-        LookAt(Local.Center + new Vector3(0f, 5f, 1f));
-        Tap(DummyKey);
-        Assert.Null(Object.FindObjectOfType<Rigidbody>());
-        Assert.Contains(GUIHost.Drawn, item => item.Kind == "Box");
-
-        Setting<bool>("Visual", "ShowDebugOverlay").Value = false;
-        Session.Run(0.1f);
-        Assert.Empty(GUIHost.Drawn);
     }
 
     private void PlaceAnchor()

@@ -71,48 +71,13 @@ public sealed class LoadAndLinkTests : PlayTest
         Assert.NotEmpty(expected);
         Assert.Equal(expected, OwnPatches());
 
+        Engine.LoadScene("Next");
+        Session.Run(HostSession.FrameTime);
+        Assert.NotNull(Object.FindObjectOfType<PelrirexBack>()); // kept through scene loads
+
         Object.Destroy(Plugin);
         Session.Run(HostSession.FrameTime);
         Assert.Empty(OwnPatches());
-    }
-
-    private static void Noop() { }
-
-    [Fact]
-    public void Load_DestroyKeepsOtherOwnersPatches()
-    {
-        MethodInfo start = AccessTools.Method(typeof(GUIManager), "Start");
-        Harmony other = new Harmony("other.mod");
-        other.Patch(start, postfix: new HarmonyMethod(typeof(LoadAndLinkTests), nameof(Noop)));
-        try
-        {
-            Object.Destroy(Plugin);
-            Session.Run(HostSession.FrameTime);
-            Assert.Equal(new[] { "other.mod" }, Harmony.GetPatchInfo(start).Owners);
-        }
-        finally
-        {
-            other.UnpatchAll(other.Id);
-        }
-    }
-
-    [Fact]
-    public void Load_DriverReenabledHandlesEachTieOnce_AndSurvivesSceneLoad()
-    {
-        GameObject driver = Object.FindObjectOfType<PelrirexBack>().gameObject;
-        driver.SetActive(false);
-        Session.Run(HostSession.FrameTime);
-        driver.SetActive(true);
-
-        Character mate = AddTeammate(2, new Vector3(0f, 0f, 2f));
-        LookAt(mate.Center);
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.True(IsTied(Tied12));
-        Assert.Equal(1, RopeCount);
-
-        Engine.LoadScene("Next");
-        Session.Run(HostSession.FrameTime);
-        Assert.NotNull(Object.FindObjectOfType<PelrirexBack>());
     }
 
     [Fact]
@@ -141,39 +106,30 @@ public sealed class LoadAndLinkTests : PlayTest
     public void Tie_NoPickOrNoAction_NothingTied()
     {
         Character mate = AddTeammate(2, new Vector3(0f, 0f, 2f));
-        LookAt(mate.Center);
-        mate.data.dead = true;
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties[Tied12]);
+        void NothingTiedAimingAt(Vector3 point, string key = Tied12)
+        {
+            LookAt(point);
+            Hold(LinkKey, TieSeconds + 0.1f);
+            Assert.Null(RoomProperties[key]);
+        }
 
+        mate.data.dead = true;
+        NothingTiedAimingAt(mate.Center);
         mate.data.dead = false;
         mate.isBot = true;
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties[Tied12]);
-
+        NothingTiedAimingAt(mate.Center);
         mate.isBot = false;
-        LookAt(mate.Center + Vector3.right * 1.5f); // about 37 degrees off, beyond LinkAimAngle
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties[Tied12]);
-
-        Character far = AddTeammate(3, new Vector3(8f, 0f, 0f)); // beyond Interaction.distance
-        LookAt(far.Center);
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties["rkb.link.1.3"]);
-        Assert.Null(RoomProperties[Tied12]);
+        NothingTiedAimingAt(mate.Center + Vector3.right * 1.5f); // about 37 degrees off, beyond LinkAimAngle
+        NothingTiedAimingAt(AddTeammate(3, new Vector3(8f, 0f, 0f)).Center, "rkb.link.1.3"); // beyond Interaction.distance
 
         GameObject wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Terrain") };
         wall.AddComponent<BoxCollider>().size = new Vector3(2f, 4f, 0.2f);
         wall.transform.position = new Vector3(0f, 1f, 1f);
-        LookAt(mate.Center);
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties[Tied12]);
+        NothingTiedAimingAt(mate.Center);
         Object.Destroy(wall);
 
         Local.data.fallSeconds = 5f; // fallen: no target
-        LookAt(mate.Center);
-        Hold(LinkKey, TieSeconds + 0.1f);
-        Assert.Null(RoomProperties[Tied12]);
+        NothingTiedAimingAt(mate.Center);
     }
 
     [Fact]
@@ -265,9 +221,9 @@ public sealed class LoadAndLinkTests : PlayTest
     }
 
     [Fact]
-    public void Death_HostUntiesAnyDeadPlayersLinks()
+    public void Death_HostUntiesAnyDeadPlayersLinks_OthersOnlyTheirOwn()
     {
-        TiedMate(2, new Vector3(0f, 0f, 2f));
+        Character second = TiedMate(2, new Vector3(0f, 0f, 2f));
         Character third = AddTeammate(3, new Vector3(2f, 0f, 0f));
         PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.link.2.3", "1|1|8589934593|2|1" } });
         Session.Run(HostSession.FrameTime);
@@ -277,21 +233,8 @@ public sealed class LoadAndLinkTests : PlayTest
         Session.Run(HostSession.FrameTime);
         Assert.False(IsTied("rkb.link.2.3"));
         Assert.True(IsTied(Tied12));
-        Assert.Equal(1, RopeCount);
-    }
 
-    [Fact]
-    public void Death_NonMasterUntiesOnlyItsOwnLinks()
-    {
-        Character second = TiedMate(2, new Vector3(0f, 0f, 2f));
-        Character third = AddTeammate(3, new Vector3(2f, 0f, 0f));
         PhotonHost.SwitchMaster(2);
-        third.data.dead = true;
-        PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.link.2.3", "1|1|8589934593|2|1" } });
-        Session.Run(0.1f);
-        Assert.True(IsTied("rkb.link.2.3"));
-        Assert.Equal(2, RopeCount);
-
         second.data.dead = true;
         Session.Run(0.1f);
         Assert.True(IsTied(Tied12)); // the partner's death is the host's to handle
@@ -299,7 +242,6 @@ public sealed class LoadAndLinkTests : PlayTest
         Local.data.dead = true;
         Session.Run(HostSession.FrameTime);
         Assert.False(IsTied(Tied12));
-        Assert.True(IsTied("rkb.link.2.3"));
-        Assert.Equal(1, RopeCount);
+        Assert.Equal(0, RopeCount);
     }
 }

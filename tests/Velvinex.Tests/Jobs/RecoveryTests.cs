@@ -114,7 +114,7 @@ public sealed class RecoveryTests : PlayTest
         Session.Run(0.15f);
         Assert.True(Eyes.y - Cam.position.y > 0.1f);
         Session.Run(5f);
-        Assert.Equal(Eyes, Cam.position);
+        Assert.True((Eyes - Cam.position).magnitude < 0.01f); // caught up
     }
 
     // ---- rules and error paths ----

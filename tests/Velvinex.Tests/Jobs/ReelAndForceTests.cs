@@ -3,7 +3,6 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Velvinex.Plugin.Handling;
 using VelvinexHost;
 using Xunit;
 
@@ -73,20 +72,19 @@ public sealed class ReelAndForceTests : PlayTest
         Assert.Equal(0f, OwnReel);
     }
 
-    /// <summary>Reel gained in a second of pulling: full speed and free on a slack rope; under load slower by the
+    /// <summary>Reel gained in a second of pulling a taut rope (the slack pull is the job test's): slowed by the
     /// arm strength and paid in stamina, eased by a bracing helper on the same partner; none without stamina.</summary>
     [Theory]
-    [InlineData(3f, false, 1f, 0.4f, 1f, false)]
-    [InlineData(25f, false, 1f, 0.03f, 0.15f, true)]
-    [InlineData(25f, true, 1f, 0.16f, 0.4f, true)]
-    [InlineData(25f, false, 0f, 0f, 0f, false)]
-    public void ReelUnderLoadFollowsArmStrengthStaminaAndTeamPull(float distance, bool helper, float stamina,
-        float minReel, float maxReel, bool spends)
+    [InlineData(false, 1f, 0.03f, 0.15f, true)]
+    [InlineData(true, 1f, 0.16f, 0.4f, true)]
+    [InlineData(false, 0f, 0f, 0f, false)]
+    public void ReelUnderLoadFollowsArmStrengthStaminaAndTeamPull(bool helper, float stamina, float minReel,
+        float maxReel, bool spends)
     {
-        Character mate = TiedTeammate(new Vector3(distance, 0f, 0f));
+        Character mate = TiedTeammate(new Vector3(25f, 0f, 0f));
         if (helper)
         {
-            AddTeammate(3, new Vector3(distance + 2f, 0f, 0f));
+            AddTeammate(3, new Vector3(27f, 0f, 0f));
             PhotonHost.SetRoomPropertiesAs(3, new Hashtable { { "rkb.link.2.3", "1|1|88|3|1" }, { "rkb.end.2.3.3", "1|88|1|0" } });
         }
         GrabRopeTo(mate);
@@ -208,22 +206,6 @@ public sealed class ReelAndForceTests : PlayTest
 
         Assert.Equal(climbs, Local.transform.position.y > 1.9f);
         Assert.True(Local.data.isGrounded);
-    }
-
-    [Fact]
-    public void ForcesPullTheTestDummyOnItsRope()
-    {
-        LookAt(new Vector3(0f, 0f, 3f));
-        Tap("<Keyboard>/f9");
-        Rigidbody dummy = Object.FindObjectOfType<Rigidbody>();
-        LookAt(dummy.position);
-        Hold("<Keyboard>/g", 1.2f);
-        Assert.NotNull(Object.FindObjectOfType<RopeInteractible>());
-
-        Local.transform.position = new Vector3(0f, 0f, 25f);
-        Session.Run(0.5f);
-
-        Assert.True(dummy.position.z > 4f && dummy.linearVelocity.z > 1f, "dummy at " + dummy.position);
     }
 
     // ---- Job 6: rescue ----

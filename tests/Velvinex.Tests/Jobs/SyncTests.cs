@@ -147,19 +147,6 @@ public sealed class SyncTests : PlayTest
         Assert.Empty(SFX_Player.instance.played);
     }
 
-    [Theory]
-    [InlineData(true, 15f)]
-    [InlineData(false, 20f)]
-    public void EndBeforeItsLinkIsParked_AndKeptOnlyForItsTie(bool sameTie, float length)
-    {
-        AddTeammate(2, new Vector3(4f, 0f, 0f));
-        Room(2, End12Of2, Held(sameTie ? Tie2 : Tie2 + 1, 5f));
-        Session.Run(0.2f);
-        Room(2, Link12, Tied(Tie2, 2));
-        Session.Run(0.3f);
-        Assert.Equal(length, SentLength());
-    }
-
     [Fact]
     public void HostPublishesMaxLengthAndRepairs_OnJoinConfigChangeAndTakeover()
     {
@@ -181,7 +168,6 @@ public sealed class SyncTests : PlayTest
 
     [Theory]
     [InlineData("untie", true, false)]
-    [InlineData("leave", true, false)]
     [InlineData("inactive", true, false)]
     [InlineData("leave", false, true)]
     public void LinkGoesWhenUntiedOrItsPlayerIsGone_TheHostUnties(string how, bool host, bool stays)

@@ -119,6 +119,7 @@ public sealed class ViewTests : PlayTest
         Assert.True(Dist(Local.Center, Ring(rope, 0)) < 0.05f);
         Assert.True(Dist(mate.Center, Ring(rope, -1)) < 0.05f);
         Assert.True(Vertices(rope).Min(v => v.y) < Local.Center.y - 0.5f);
+        Assert.NotEmpty(rope.GetComponent<MeshFilter>().sharedMesh.triangles);
         AssertPalette(0, RopeColor(rope));
     }
 
