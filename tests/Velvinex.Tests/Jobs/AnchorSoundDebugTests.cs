@@ -17,7 +17,6 @@ namespace Velvinex.Tests.Jobs;
 public sealed class AnchorSoundDebugTests : PlayTest
 {
     private const string AnchorKey = "<Keyboard>/h";
-    private const string LinkKey = "<Keyboard>/g";
     private const string DummyKey = "<Keyboard>/f9";
     private const string OwnAnchorKey = "rkb.anchor.1";
     private static readonly Vector3 Ground = new Vector3(0f, 0f, 3f);

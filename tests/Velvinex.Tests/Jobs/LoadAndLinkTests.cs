@@ -18,8 +18,6 @@ namespace Velvinex.Tests.Jobs;
 /// <summary>Jobs 1 (load), 2 (tie / untie), 3 (grab / release) and 22 (death).</summary>
 public sealed class LoadAndLinkTests : PlayTest
 {
-    private const string LinkKey = "<Keyboard>/g";
-    private const string InteractKey = "<Keyboard>/e";
     private const string Tied12 = "rkb.link.1.2";
 
     // Field initializers run before the base constructor starts the plugin, so its log is caught.
@@ -154,9 +152,7 @@ public sealed class LoadAndLinkTests : PlayTest
 
     private Character TiedMate(int actor, Vector3 position)
     {
-        Character mate = AddTeammate(actor, position);
-        LookAt(mate.Center);
-        Hold(LinkKey, TieSeconds + 0.1f);
+        Character mate = TieTo(actor, position);
         Assert.True(IsTied(LinkKeyOf(actor)));
         return mate;
     }

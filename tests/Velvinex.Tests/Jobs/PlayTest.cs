@@ -20,6 +20,9 @@ namespace Velvinex.Tests.Jobs;
 /// </summary>
 public abstract class PlayTest : IDisposable
 {
+    protected const string LinkKey = "<Keyboard>/g";
+    protected const string InteractKey = "<Keyboard>/e";
+
     protected readonly HostSession Session;
     private readonly string _configFolder;
 
@@ -48,6 +51,15 @@ public abstract class PlayTest : IDisposable
     /// <summary>A teammate joins the room and its character stands at the position.</summary>
     protected static Character AddTeammate(int actor, Vector3 position) =>
         PelrirexLevel.AddCharacter(PhotonHost.AddPlayer(actor, "Player" + actor), position);
+
+    /// <summary>A teammate joins at the position and is tied by holding the link key toward it for the tie time.</summary>
+    protected Character TieTo(int actor, Vector3 position)
+    {
+        Character mate = AddTeammate(actor, position);
+        LookAt(mate.Center);
+        Hold(LinkKey, Setting<float>("Rope", "TieHoldSeconds").Value + 0.1f);
+        return mate;
+    }
 
     /// <summary>Turns the local character's view toward the point.</summary>
     protected void LookAt(Vector3 point)

@@ -44,7 +44,7 @@ public sealed class RecoveryTests : PlayTest
         TieFromMate();
         Session.Run(0.2f);
         LookAt(new Vector3(0f, 0.03f, distance / 2f));
-        Tap("<Keyboard>/e");
+        Tap(InteractKey);
         Assert.Equal(Held, RoomProperties[OwnEnd]);
         return mate;
     }

@@ -37,7 +37,7 @@ public sealed class ReelAndForceTests : PlayTest
     private void GrabRopeTo(Character mate)
     {
         LookAt(Local.Center + (mate.Center - Local.Center).normalized);
-        Tap("<Keyboard>/e");
+        Tap(InteractKey);
         Assert.Equal("1|77|1|0", RoomProperties[OwnEnd]);
     }
 

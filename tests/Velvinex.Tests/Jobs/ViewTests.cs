@@ -18,8 +18,6 @@ namespace Velvinex.Tests.Jobs;
 /// <summary>Jobs 14 (rope rendering), 15 (spool props and poses), 16 (HUD), 17 (player list badges), 20 (config window).</summary>
 public sealed class ViewTests : PlayTest
 {
-    private const string LinkKey = "<Keyboard>/g";
-    private const string InteractKey = "<Keyboard>/e";
     private const string PullKey = "<Keyboard>/r";
     private const string WindowKey = "<Keyboard>/f7";
     private const string Apply = "Применить", Reset = "Сбросить", Close = "Закрыть";
@@ -33,11 +31,9 @@ public sealed class ViewTests : PlayTest
 
     private static float Dist(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-    private Character TieTo(int actor, Vector3 position)
+    private Character TieAndSettle(int actor, Vector3 position)
     {
-        Character mate = AddTeammate(actor, position);
-        LookAt(mate.Center);
-        Hold(LinkKey, Setting<float>("Rope", "TieHoldSeconds").Value + 0.1f);
+        Character mate = TieTo(actor, position);
         Session.Run(0.3f);
         return mate;
     }
@@ -111,7 +107,7 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Rendering_TiedPairGetsASaggingTubeBetweenThem_InItsTeamColour()
     {
-        Character mate = TieTo(2, new Vector3(0f, 0f, 3f));
+        Character mate = TieAndSettle(2, new Vector3(0f, 0f, 3f));
 
         MeshRenderer rope = Rope(1, 2);
         Assert.NotNull(rope);
@@ -126,19 +122,19 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Rendering_PaletteSlotsAreUniqueAndFreedOnUntie_TintZeroKeepsTheRopeMaterial()
     {
-        Character two = TieTo(2, new Vector3(0f, 0f, 3f));
-        TieTo(3, new Vector3(3f, 0f, 0f));
+        Character two = TieAndSettle(2, new Vector3(0f, 0f, 3f));
+        TieAndSettle(3, new Vector3(3f, 0f, 0f));
         AssertPalette(0, RopeColor(Rope(1, 2)));
         AssertPalette(1, RopeColor(Rope(1, 3)));
 
         LookAt(two.Center);
         Hold(LinkKey, Setting<float>("Rope", "UntieHoldSeconds").Value + 0.1f);
         Assert.Null(Rope(1, 2));
-        TieTo(4, new Vector3(-3f, 0f, 0f));
+        TieAndSettle(4, new Vector3(-3f, 0f, 0f));
         AssertPalette(0, RopeColor(Rope(1, 4)));
 
         Setting<float>("Visual", "RopeColor").Value = 0f;
-        TieTo(5, new Vector3(0f, 0f, -3f));
+        TieAndSettle(5, new Vector3(0f, 0f, -3f));
         Assert.Equal(Color.white, RopeColor(Rope(1, 5)));
         Assert.Equal("Scouts/Rope", Rope(1, 5).sharedMaterial.shader.name);
     }
@@ -146,7 +142,7 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Rendering_RopeWhoseEndCannotBeFoundHides_AndShowsAgainWithIt()
     {
-        Character mate = TieTo(2, new Vector3(0f, 0f, 3f));
+        Character mate = TieAndSettle(2, new Vector3(0f, 0f, 3f));
         Object.Destroy(mate.gameObject);
         Session.Run(0.1f);
         Assert.False(Rope(1, 2).enabled);
@@ -162,7 +158,7 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Spool_GrabbedRopeGivesAPosedSpoolInTheHands_ReleaseTakesItAway()
     {
-        TieTo(2, new Vector3(0f, 0f, 3f));
+        TieAndSettle(2, new Vector3(0f, 0f, 3f));
         Assert.Null(Spool);
         Assert.Equal(0f, Local.refs.animator.GetFloat(IdleHash));
 
@@ -192,7 +188,7 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Spool_TeammateHoldingGetsTheirOwnProp_NotWhileAnItemIsInHand()
     {
-        Character mate = TieTo(2, new Vector3(0f, 0f, 3f));
+        Character mate = TieAndSettle(2, new Vector3(0f, 0f, 3f));
         string tieId = ((string)RoomProperties["rkb.link.1.2"]).Split('|')[2];
         PhotonHost.SetRoomPropertiesAs(2, new Hashtable { { "rkb.end.1.2.2", $"1|{tieId}|1|0" } });
         Session.Run(0.2f);
@@ -236,7 +232,7 @@ public sealed class ViewTests : PlayTest
     public void Hud_HeldRopeShowsPullAndUnwindKeys_PartnerInItsColour_GaugeSizedAndTinted()
     {
         Setting<string>("Keys", "UnwindKey").Value = "<Mouse>/rightButton";
-        TieTo(2, new Vector3(0f, 0f, 3f));
+        TieAndSettle(2, new Vector3(0f, 0f, 3f));
         Grab(Rope(1, 2));
 
         Assert.Equal((true, "<sprite name=\"r\">", "Pull"), Prompt("Velvinex Pull Prompt"));
@@ -296,8 +292,8 @@ public sealed class ViewTests : PlayTest
     [Fact]
     public void Badges_OneCarabinerPerLinkOnTheLinkedPlayersRows()
     {
-        Character two = TieTo(2, new Vector3(0f, 0f, 3f));
-        TieTo(3, new Vector3(3f, 0f, 0f));
+        Character two = TieAndSettle(2, new Vector3(0f, 0f, 3f));
+        TieAndSettle(3, new Vector3(3f, 0f, 0f));
         AddTeammate(4, new Vector3(-3f, 0f, 0f));
         Session.Run(0.1f);
 
