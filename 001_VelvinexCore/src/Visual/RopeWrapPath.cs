@@ -352,11 +352,11 @@ namespace Velvinex.Core.Visual
         private void ApplyReel(RopeLengthState length)
         {
             var last = _materials.Count - 1;
-            // A rise in FirstReel removes material from the last piece and spills toward the
-            // start. A rise in SecondReel removes from the first piece and spills toward the end.
-            // A fall in either adds to that piece.
-            Take(last, -1, length.FirstReel - _lastFirstReel);
-            Take(0, 1, length.SecondReel - _lastSecondReel);
+            // A rise in FirstReel removes material from the first piece (the first actor's end)
+            // and spills toward the end. A rise in SecondReel removes from the last piece and
+            // spills toward the start. A fall in either adds to that piece.
+            Take(0, 1, length.FirstReel - _lastFirstReel);
+            Take(last, -1, length.SecondReel - _lastSecondReel);
             _lastFirstReel = length.FirstReel;
             _lastSecondReel = length.SecondReel;
 

@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using UnityEngine;
 
 namespace Velvinex.Plugin.Handling;
 
@@ -28,8 +29,8 @@ public sealed class RopeRescue
 
     private void Free(CharacterAfflictions afflictions, CharacterAfflictions.STATUSTYPE status)
     {
-        // Subtracts one whole unit per call, not scaled by frame time, and only while the status
-        // is above zero.
-        if (afflictions.GetCurrentStatus(status) > 0f) afflictions.SubtractStatus(status, 1f, false, false);
+        // Subtracts one unit per second, scaled by the physics step it runs on, and only while the
+        // status is above zero.
+        if (afflictions.GetCurrentStatus(status) > 0f) afflictions.SubtractStatus(status, Time.fixedDeltaTime, false, false);
     }
 }

@@ -40,9 +40,9 @@ namespace Velvinex.Plugin.Links
             {
                 chosen++;
             }
-            // Once every slot is taken, slots repeat: with a 4-colour palette and 4 used slots, 4
-            // % 4 gives slot 0.
-            _slots[link.Key] = chosen < PelrirexColors.LinkPalette.Length ? chosen : _used.Count % PelrirexColors.LinkPalette.Length;
+            // Once every slot is taken, slots repeat: with a 4-colour palette and 4 links holding
+            // slots, the 5th link gets 4 % 4, slot 0, and the 6th slot 1.
+            _slots[link.Key] = chosen < PelrirexColors.LinkPalette.Length ? chosen : _slots.Count % PelrirexColors.LinkPalette.Length;
         }
 
         public void Release(RopeLink link)

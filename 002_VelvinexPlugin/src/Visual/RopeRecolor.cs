@@ -4,19 +4,19 @@ using UnityEngine;
 namespace Velvinex.Plugin.Visual;
 
 // Returns the recoloured variant of the reel material for a link's team colour. Cached so a shared
-// colour reuses one material; the renderer's sharedMaterial is left untouched.
+// colour and strength reuse one material; the renderer's sharedMaterial is left untouched.
 public sealed class RopeRecolor
 {
     private static readonly int BaseColorProperty = Shader.PropertyToID("_BaseColor");
     private static readonly int[] AccentProperties = { Shader.PropertyToID("_Color1"), Shader.PropertyToID("_Color2") };
 
-    private readonly Dictionary<Color, Material> _materials = new();
+    private readonly Dictionary<(Color, float), Material> _materials = new();
 
     public Material For(Material source, Color color, float strength)
     {
-        // Keyed by colour alone, so the first source and strength used for a colour fix its
-        // material for every later call.
-        if (_materials.TryGetValue(color, out var existing))
+        // Keyed by colour and strength, so a changed strength gives a new material; the first
+        // source used for a pair fixes its material for every later call.
+        if (_materials.TryGetValue((color, strength), out var existing))
             return existing;
 
         var tinted = new Material(source);
@@ -27,7 +27,7 @@ public sealed class RopeRecolor
         foreach (var accent in AccentProperties)
             if (tinted.HasProperty(accent))
                 Paint(tinted, accent, hue, null, strength);
-        _materials.Add(color, tinted);
+        _materials.Add((color, strength), tinted);
         return tinted;
     }
 

@@ -48,6 +48,18 @@ public class VisualTests
     }
 
     [Fact]
+    public void ReelingTakesMaterialFromTheReelersOwnLeg()
+    {
+        for (var y = 2f; y >= 0f; y -= 0.1f) Move(y, 6f);
+        var before = _path.Materials.ToArray();
+
+        _path.Update(new Vector3(-2f, 0f, 0f), new Vector3(2f, 0f, 0f), new RopeLengthState(5f, 1f, 0f), Radius, 0f, Wall);
+
+        Assert.Equal(before[0] - 1f, _path.Materials[0], 2);
+        Assert.Equal(before[^1], _path.Materials[^1], 2);
+    }
+
+    [Fact]
     public void AnEndpointJumpRestartsTheStraightPath()
     {
         for (var y = 2f; y >= 0f; y -= 0.1f) Move(y, 6f);

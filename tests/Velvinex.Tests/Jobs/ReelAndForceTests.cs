@@ -227,7 +227,13 @@ public sealed class ReelAndForceTests : PlayTest
         CharacterAfflictions afflictions = AfflictedAndTied(25f, true);
 
         Assert.False(Local.data.isStuck);
-        Assert.Equal(0f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Electrified));
+        float electrified = afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Electrified);
+        Assert.InRange(electrified, 2.5f, 2.99f);
+        Assert.InRange(afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Bleeding), 0.01f, 0.49f);
+
+        // At most one unit a second while the rope is taut: a second later Bleeding is gone.
+        Session.Run(1f);
+        Assert.InRange(electrified - afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Electrified), 0.5f, 1.001f);
         Assert.Equal(0f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Bleeding));
     }
 

@@ -120,7 +120,7 @@ public sealed class ViewTests : PlayTest
     }
 
     [Fact]
-    public void Rendering_PaletteSlotsAreUniqueAndFreedOnUntie_TintZeroKeepsTheRopeMaterial()
+    public void Rendering_PaletteSlotsAreUniqueAndFreedOnUntie_ANewTintReachesAReusedSlot_TintZeroKeepsTheMaterial()
     {
         Character two = TieAndSettle(2, new Vector3(0f, 0f, 3f));
         TieAndSettle(3, new Vector3(3f, 0f, 0f));
@@ -130,13 +130,34 @@ public sealed class ViewTests : PlayTest
         LookAt(two.Center);
         Hold(LinkKey, Setting<float>("Rope", "UntieHoldSeconds").Value + 0.1f);
         Assert.Null(Rope(1, 2));
-        TieAndSettle(4, new Vector3(-3f, 0f, 0f));
+        Character four = TieAndSettle(4, new Vector3(-3f, 0f, 0f));
         AssertPalette(0, RopeColor(Rope(1, 4)));
 
-        Setting<float>("Visual", "RopeColor").Value = 0f;
+        LookAt(four.Center);
+        Hold(LinkKey, Setting<float>("Rope", "UntieHoldSeconds").Value + 0.1f);
+        Setting<float>("Visual", "RopeColor").Value = 1f;
         TieAndSettle(5, new Vector3(0f, 0f, -3f));
-        Assert.Equal(Color.white, RopeColor(Rope(1, 5)));
-        Assert.Equal("Scouts/Rope", Rope(1, 5).sharedMaterial.shader.name);
+        Color.RGBToHSV(PelrirexColors.LinkPalette[0], out _, out float full, out _);
+        Color.RGBToHSV(RopeColor(Rope(1, 5)), out _, out float tinted, out _);
+        Assert.Equal(full, tinted, 2);
+
+        Setting<float>("Visual", "RopeColor").Value = 0f;
+        TieAndSettle(6, new Vector3(2f, 0f, -2f));
+        Assert.Equal(Color.white, RopeColor(Rope(1, 6)));
+        Assert.Equal("Scouts/Rope", Rope(1, 6).sharedMaterial.shader.name);
+    }
+
+    [Fact]
+    public void Rendering_PastThePaletteSlotsRepeatFromTheFirst()
+    {
+        for (int actor = 2; actor <= 14; actor++)
+        {
+            AddTeammate(actor, new Vector3(actor - 8f, 0f, 3f));
+            PhotonHost.SetRoomPropertiesAs(actor, new Hashtable { { "rkb.link.1." + actor, "1|1|" + actor + "|2|1" } });
+            Session.Run(HostSession.FrameTime);
+        }
+
+        Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 0, 1, 2 }, Badges(1));
     }
 
     [Fact]
