@@ -16,7 +16,7 @@ namespace Velvinex.Plugin.Input
         {
             _path = path;
             Rebuild();
-            _path.SettingChanged += delegate { Rebuild(); };
+            _path.SettingChanged += OnPathChanged;
         }
 
         public bool IsPressed
@@ -36,8 +36,15 @@ namespace Velvinex.Plugin.Input
 
         public void Dispose()
         {
+            // Unsubscribed first, so a later change of the setting builds no new action.
+            _path.SettingChanged -= OnPathChanged;
             _action.Disable();
             _action.Dispose();
+        }
+
+        private void OnPathChanged(object sender, System.EventArgs arguments)
+        {
+            Rebuild();
         }
 
         private void Rebuild()

@@ -147,8 +147,8 @@ namespace Velvinex.Plugin.Network
         private void DeleteEndIfUnchanged(string endKey)
         {
             // The value read here becomes the expected value, so a concurrent rewrite of the end
-            // key cancels the delete.
-            if (PhotonNetwork.CurrentRoom.CustomProperties[endKey] is string payload)
+            // key cancels the delete. Outside a room there is nothing to read, so nothing is deleted.
+            if (PhotonNetwork.CurrentRoom?.CustomProperties[endKey] is string payload)
             {
                 Send(endKey, null, new ExitGames.Client.Photon.Hashtable { { endKey, payload } });
             }

@@ -4,8 +4,8 @@ using UnityEngine.UI;
 namespace Velvinex.Plugin.Visual;
 
 /// <summary>
-/// Tints the gauge images and puts back their colors; originals are captured the first time a given
-/// UI_Rope is seen.
+/// Tints the gauge images and puts back their colors; originals are captured when a UI_Rope is seen
+/// after another, which is put back first.
 /// </summary>
 public sealed class RopeGaugeTint {
   public void Paint(UI_Rope rope, Color color, float strength) {
@@ -36,6 +36,11 @@ public sealed class RopeGaugeTint {
     // originals.
     if (_rope == rope) {
       return;
+    }
+
+    // A gauge left tinted is put back before its colors are forgotten.
+    if (_painted && _rope != null) {
+      Restore(_rope);
     }
 
     _rope = rope;

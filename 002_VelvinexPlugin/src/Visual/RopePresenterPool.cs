@@ -104,10 +104,14 @@ public sealed class RopePresenterPool {
       return span;
     }
 
-    // Without a presenter or span, falls back to a straight span between the two rope points.
+    // Without a presenter or span, falls back to a straight span between the two rope points. If
+    // either point can't be located, the span is empty: no direction and no length.
     int partner = link.Partner(actor);
-    _actors.TryGetRopePoint(actor, link.IsHeldBy(actor), out Vector3 a);
-    _actors.TryGetRopePoint(partner, link.IsHeldBy(partner), out Vector3 b);
+    if (!_actors.TryGetRopePoint(actor, link.IsHeldBy(actor), out Vector3 a)
+      || !_actors.TryGetRopePoint(partner, link.IsHeldBy(partner), out Vector3 b)) {
+      return default;
+    }
+
     return RopeSpan.Straight(a.ToNumerics(), b.ToNumerics());
   }
 

@@ -96,6 +96,23 @@ public sealed class ReelAndForceTests : PlayTest
         Assert.Equal(spends, Local.data.currentStamina < stamina);
     }
 
+    /// <summary>A rope whose partner is no longer found carries no load: it reels as a slack one, for no stamina
+    /// (away from the world's origin, which the missing end is not taken for).</summary>
+    [Fact]
+    public void ReelOfARopeToAPartnerNotFoundIsSlack()
+    {
+        Local.transform.position = new Vector3(0f, 0f, 25f);
+        Character mate = TiedTeammate(new Vector3(3f, 0f, 25f));
+        GrabRopeTo(mate);
+        Object.Destroy(mate.gameObject);
+        Local.data.currentStamina = 1f;
+
+        Hold(Pull, 1f);
+
+        Assert.True(OwnReel > 0.3f, "pulled " + OwnReel);
+        Assert.Equal(1f, Local.data.currentStamina);
+    }
+
     [Fact]
     public void ReelStopsAtTheShortestRopeAndAtNoReel()
     {
