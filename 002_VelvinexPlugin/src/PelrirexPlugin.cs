@@ -26,13 +26,13 @@ public sealed class PelrirexPlugin : BaseUnityPlugin
 
         // Created inactive so OnEnable cannot run before Initialize. It survives scene loads and
         // is hidden from the hierarchy and from saving.
-        GameObject attach = new GameObject(Name);
-        attach.SetActive(false);
-        DontDestroyOnLoad(attach);
-        attach.hideFlags = HideFlags.HideAndDontSave;
-        PelrirexBack component = attach.AddComponent<PelrirexBack>();
-        component.Initialize(config, assets, Logger);
-        attach.SetActive(true);
+        GameObject driverObject = new GameObject(Name);
+        driverObject.SetActive(false);
+        DontDestroyOnLoad(driverObject);
+        driverObject.hideFlags = HideFlags.HideAndDontSave;
+        PelrirexDriver driver = driverObject.AddComponent<PelrirexDriver>();
+        driver.Initialize(config, assets, Logger);
+        driverObject.SetActive(true);
 
         Logger.LogInfo($"{nameof(PelrirexPlugin)} {Version} loaded");
     }

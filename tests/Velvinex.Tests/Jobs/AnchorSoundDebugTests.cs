@@ -267,7 +267,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
     private static List<SFX_Player.Played> Sounds() => SFX_Player.instance.played;
 
     private static List<string> Ropes() =>
-        Object.FindObjectOfType<PelrirexBack>().GetComponentsInChildren<RopeInteractible>().Select(rope => rope.name).ToList();
+        Object.FindObjectOfType<PelrirexDriver>().GetComponentsInChildren<RopeInteractible>().Select(rope => rope.name).ToList();
 
     private static GameObject HudPart(string name) =>
         Object.FindObjectOfType<GUIManager>().GetComponentsInChildren<Transform>(true).Single(part => part.name == name).gameObject;

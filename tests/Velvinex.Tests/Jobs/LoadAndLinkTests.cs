@@ -47,7 +47,7 @@ public sealed class LoadAndLinkTests : PlayTest
     private static bool IsTied(string key) =>
         RoomProperties[key] is string payload && payload.Split('|')[1] == "1";
 
-    private static int RopeCount => Object.FindObjectOfType<PelrirexBack>().GetComponentsInChildren<RopeInteractible>().Length;
+    private static int RopeCount => Object.FindObjectOfType<PelrirexDriver>().GetComponentsInChildren<RopeInteractible>().Length;
 
     [Fact]
     public void Load_WritesEverySetting_LogsAndPatches_DestroyUnpatches()
@@ -60,7 +60,7 @@ public sealed class LoadAndLinkTests : PlayTest
             Assert.Contains(setting.Name.Replace("Entry", ""), keys);
 
         Assert.Contains("PelrirexPlugin 1.1.2 loaded", _log.ToString());
-        Assert.NotNull(Object.FindObjectOfType<PelrirexBack>()); // found only while active
+        Assert.NotNull(Object.FindObjectOfType<PelrirexDriver>()); // found only while active
 
         string[] expected = typeof(PelrirexPlugin).Assembly.GetTypes()
             .SelectMany(t => t.GetCustomAttributes<HarmonyPatch>().Concat(t.GetMethods(BindingFlags.Static | BindingFlags.Public).SelectMany(m => m.GetCustomAttributes<HarmonyPatch>())))
@@ -71,7 +71,7 @@ public sealed class LoadAndLinkTests : PlayTest
 
         Engine.LoadScene("Next");
         Session.Run(HostSession.FrameTime);
-        Assert.NotNull(Object.FindObjectOfType<PelrirexBack>()); // kept through scene loads
+        Assert.NotNull(Object.FindObjectOfType<PelrirexDriver>()); // kept through scene loads
 
         Object.Destroy(Plugin);
         Session.Run(HostSession.FrameTime);

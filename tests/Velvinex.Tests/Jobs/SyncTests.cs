@@ -41,11 +41,11 @@ public sealed class SyncTests : PlayTest
 
     /// <summary>The link keys that have a rope object under the plugin's driver.</summary>
     private static List<string> Ropes() =>
-        UnityEngine.Object.FindObjectOfType<PelrirexBack>().transform.Cast<Transform>()
+        UnityEngine.Object.FindObjectOfType<PelrirexDriver>().transform.Cast<Transform>()
             .Select(rope => rope.name).Where(name => name.StartsWith("Velvinex Rope ")).Select(name => name.Substring(14)).ToList();
 
     private static Mesh RopeMesh(string key) =>
-        UnityEngine.Object.FindObjectOfType<PelrirexBack>().transform.Cast<Transform>()
+        UnityEngine.Object.FindObjectOfType<PelrirexDriver>().transform.Cast<Transform>()
             .Single(rope => rope.name == "Velvinex Rope " + key).GetComponent<MeshFilter>().sharedMesh;
 
     private static List<object[]> PathEvents() =>

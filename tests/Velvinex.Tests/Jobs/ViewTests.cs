@@ -23,7 +23,7 @@ public sealed class ViewTests : PlayTest
     private const string Apply = "Применить", Reset = "Сбросить", Close = "Закрыть";
     private static readonly int IdleHash = Animator.StringToHash("Idle");
 
-    private static Transform Back => Object.FindObjectOfType<PelrirexBack>().transform;
+    private static Transform Driver => Object.FindObjectOfType<PelrirexDriver>().transform;
     private static Transform Hud => GUIManager.instance.transform;
 
     private static Transform Child(Transform parent, string name) =>
@@ -39,7 +39,7 @@ public sealed class ViewTests : PlayTest
     }
 
     private static MeshRenderer Rope(int a, int b) =>
-        Child(Back, $"Velvinex Rope rkb.link.{a}.{b}")?.GetComponent<MeshRenderer>();
+        Child(Driver, $"Velvinex Rope rkb.link.{a}.{b}")?.GetComponent<MeshRenderer>();
 
     private static Vector3[] Vertices(MeshRenderer rope) =>
         rope.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => rope.transform.TransformPoint(v)).ToArray();
@@ -75,7 +75,7 @@ public sealed class ViewTests : PlayTest
     private static Vector3 Hands(Character c) =>
         (c.GetBodypart(BodypartType.Hand_R).transform.position + c.GetBodypart(BodypartType.Hand_L).transform.position) / 2f;
 
-    private static GameObject Spool => Back.Cast<Transform>().FirstOrDefault(t => t.name == "Velvinex Spool")?.gameObject;
+    private static GameObject Spool => Driver.Cast<Transform>().FirstOrDefault(t => t.name == "Velvinex Spool")?.gameObject;
 
     private static (GameObject root, string key, string text) Prompt(string name)
     {

@@ -22,7 +22,7 @@ namespace Velvinex.Plugin;
 /// <summary>
 /// Scene component that drives the mod.
 /// </summary>
-public sealed class PelrirexBack : MonoBehaviour
+public sealed class PelrirexDriver : MonoBehaviour
 {
     /// <summary>
     /// Caps the step handed to rope rendering, so a 0.2 s hitch still advances the rope visuals by
@@ -145,11 +145,11 @@ public sealed class PelrirexBack : MonoBehaviour
         Footing footing = _actors.FootingOf(actor);
         Transform viewpoint = MainCamera.instance.transform;
 
-        bool yieldWhile = false;
-        bool yieldUnwind = false;
+        bool pulling = false;
+        bool unwinding = false;
         bool holdingNow = _hands.IsHolding(actor);
         // While the config editor is open, link and anchor input are cancelled so typing in it
-        // cannot tie or anchor. Both yield flags stay false.
+        // cannot tie or anchor. Both reel flags stay false.
         if (_configWindow.IsOpen)
         {
             _anchorInput.Cancel();
@@ -169,8 +169,8 @@ public sealed class PelrirexBack : MonoBehaviour
             _linkHold.Tick(character, actor, footing, viewpoint, holdingNow, Time.deltaTime);
             // Pull counts for reeling only while link input has no action of its own, so one press
             // is not used twice.
-            yieldWhile = _pullKey.IsPressed && !_linkHold.HasAction;
-            yieldUnwind = _unwindKey.IsPressed;
+            pulling = _pullKey.IsPressed && !_linkHold.HasAction;
+            unwinding = _unwindKey.IsPressed;
         }
 
         // Hands are enforced before holding is checked again, so the reel decision below can
@@ -178,7 +178,7 @@ public sealed class PelrirexBack : MonoBehaviour
         _hands.Enforce(character, actor, footing, Time.deltaTime);
         _anchorRopes.Tick(character, actor, footing, Time.deltaTime);
         if (_hands.IsHolding(actor))
-            _reelDriver.Tick(character, actor, footing, yieldWhile, yieldUnwind, Time.deltaTime);
+            _reelDriver.Tick(character, actor, footing, pulling, unwinding, Time.deltaTime);
         else
             _reelDriver.Stop();
         // Runs after the reel driver so it sees this frame's IsReelingIn.
