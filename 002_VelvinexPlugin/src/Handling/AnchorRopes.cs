@@ -66,9 +66,9 @@ namespace Velvinex.Plugin.Handling
 
             foreach (KeyValuePair<int, AnchorPlacement> pair in _board.Anchors)
             {
-                int hookOwner = AnchorActors.Of(pair.Key);
+                int hookActor = AnchorActors.Of(pair.Key);
                 RopeLink link;
-                if (!_registry.TryGet(pair.Key, hookOwner, out link))
+                if (!_registry.TryGet(pair.Key, hookActor, out link))
                 {
                     continue;
                 }
@@ -80,7 +80,7 @@ namespace Velvinex.Plugin.Handling
 
                 _lengths.Set(link, length);
 
-                RopeEnd hookEnd = link.EndOf(hookOwner);
+                RopeEnd hookEnd = link.EndOf(hookActor);
                 hookEnd.IsHeld = true;
                 // Example: MaxLength 20 and length 7 give a Reel of 13. A length above MaxLength
                 // gives 0, never a negative value.

@@ -73,7 +73,7 @@ public sealed class RopeForces
         var stability = _stability.Resolve(actor, _registry.Links);
         var total = Vector3.zero;
         var anyPulled = false;
-        var anyAnchored = false;
+        var anyHeldByPartner = false;
         var anyLipped = false;
         var lip = Vec3.Zero;
         var beyondLip = Vec3.Zero;
@@ -100,7 +100,7 @@ public sealed class RopeForces
                 continue;
             }
             // Records that the partner holds its end. Snapped links never reach this line.
-            anyAnchored |= heldByPartner;
+            anyHeldByPartner |= heldByPartner;
 
             // Anchor ropes use their own solver, so anchor stiffness, damping and pull stay apart
             // from player ropes.
@@ -115,17 +115,16 @@ public sealed class RopeForces
             var tight = load > 0f;
             // Only a taut rope whose far end is an anchor or a holding partner counts as being
             // pulled.
-            var counts = (anchored || heldByPartner) && tight;
+            var pulled = (anchored || heldByPartner) && tight;
             IsOnTautRope |= tight;
             // An anchor sets IsOnTautRope but never IsPulledByTeammate.
-            IsPulledByTeammate |= counts && !anchored;
+            IsPulledByTeammate |= pulled && !anchored;
 
             // Only the first counting rope supplies the lip.
-            if (!anyLipped && counts)
+            if (!anyLipped && pulled)
             {
-                var partnerIsAnchor = anchored;
                 anyLipped = TryGetLip(link, actor, partnerPoint.ToNumerics(),
-                    floorBelowPartner: partnerIsAnchor ? 0f : HandsAboveFloor,
+                    floorBelowPartner: anchored ? 0f : HandsAboveFloor,
                     local.Center.ToNumerics(), out lip, out beyondLip);
             }
         }
@@ -146,7 +145,7 @@ public sealed class RopeForces
 
         // Never mantles on Free footing. The mantle may keep pushing with a holding partner after
         // the lip is lost.
-        var mantling = (anyLipped || (_mantle.IsPushing && anyAnchored)) && footing != Footing.Free;
+        var mantling = (anyLipped || (_mantle.IsPushing && anyHeldByPartner)) && footing != Footing.Free;
         total += _mantle.Push(local.Center.ToNumerics(), local.data.avarageVelocity.ToNumerics(),
             lip, beyondLip, mantling, _config.MantleStep.Value, _config.MantlePush.Value,
             Time.fixedDeltaTime, _obstacles).ToUnity();
@@ -156,7 +155,7 @@ public sealed class RopeForces
 
         // Uses the total after the ledge and mantle adjustments.
         KeepHangingLight(local, total);
-        if (anyAnchored) Belay(local);
+        if (anyHeldByPartner) Belay(local);
     }
 
     /// <summary>
@@ -202,11 +201,11 @@ public sealed class RopeForces
         }
 
         var points = path.Points;
-        var myEnd = actor == link.FirstActor;
+        var isFirst = actor == link.FirstActor;
         // With at least one contact the path has three or more points, so index 1 and ^3 exist.
         // [1] is the contact nearest the first actor's end.
-        lip = myEnd ? points[1] : points[^2];
-        beyondLip = myEnd ? points[2] : points[^3];
+        lip = isFirst ? points[1] : points[^2];
+        beyondLip = isFirst ? points[2] : points[^3];
         return true;
     }
 

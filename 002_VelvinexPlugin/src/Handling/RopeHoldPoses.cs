@@ -112,10 +112,10 @@ public sealed class RopeHoldPoses
         if (!_shownAngles.TryGetValue(actor, out var shown)) shown = angle;
 
         // Take the short way round to the real angle.
-        var forward = ((angle - shown + HalfTurn) % FullTurn + FullTurn) % FullTurn - HalfTurn;
+        var gap = ((angle - shown + HalfTurn) % FullTurn + FullTurn) % FullTurn - HalfTurn;
         // Capped at 1 so a long frame lands on the angle instead of passing it. At 60 fps about a
         // sixth of the gap.
-        shown = (shown + forward * Math.Min(SpinFollowRate * deltaTime, 1f)) % FullTurn;
+        shown = (shown + gap * Math.Min(SpinFollowRate * deltaTime, 1f)) % FullTurn;
         _shownAngles[actor] = shown;
         return shown;
     }

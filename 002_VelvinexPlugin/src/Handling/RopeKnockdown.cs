@@ -42,7 +42,7 @@ public sealed class RopeKnockdown
             if (!link.Contains(actor) || AnchorActors.IsAnchor(link.FirstActor)) continue;
 
             // Done before measuring, so a reshape's length jump doesn't read as a snatch.
-            SkipIfReshaped(link);
+            ForgetIfReshaped(link);
 
             var span = _ropes.SpanFor(link, actor);
             // Example: path 6 m against an effective length of 5 m gives 1.
@@ -78,7 +78,7 @@ public sealed class RopeKnockdown
     /// A reshaped path changes the measured length on that reshape alone, so the snatch history for the link is
     /// forgotten. When no path is known the history is kept.
     /// </summary>
-    private void SkipIfReshaped(RopeLink link)
+    private void ForgetIfReshaped(RopeLink link)
     {
         if (!_ropes.TryGetPath(link, out var path)) return;
 

@@ -35,8 +35,8 @@ namespace Velvinex.Plugin.Input
 
         public void Tick(Character local, int actor, Footing footing, Transform view, bool keyTaken)
         {
-            bool holding = _board.Has(actor);
-            if (holding)
+            bool hasAnchor = _board.Has(actor);
+            if (hasAnchor)
             {
                 // Dropping happens on death, on a key press, or beyond SnapDistance. Input then
                 // waits for the key to be let go, so the same press cannot start a new aim.
@@ -68,7 +68,7 @@ namespace Velvinex.Plugin.Input
                 return;
             }
             // Aiming is allowed only while standing, alive, able to act and holding no anchor.
-            if (!holding && _key.IsPressed && footing == Footing.Standing && local.CanDoInput() && !local.data.dead)
+            if (!hasAnchor && _key.IsPressed && footing == Footing.Standing && local.CanDoInput() && !local.data.dead)
             {
                 Aim(local, view);
             }
@@ -113,7 +113,7 @@ namespace Velvinex.Plugin.Input
             bool inRange = (hit.point - local.Center).sqrMagnitude < tier.maxAnchorDistance * tier.maxAnchorDistance;
             _visuals.ShowGhost(placement, inRange);
             // An out-of-range ghost is still shown, but it leaves nothing to place on release.
-            _pending = inRange ? placement : (AnchorPlacement?)null;
+            _pending = inRange ? placement : null;
         }
     }
 }

@@ -56,8 +56,7 @@ namespace Velvinex.Plugin.Input
             {
                 _target = target;
             }
-            RopeLink link;
-            TargetIsLinked = HasTarget && _registry.TryGet(actor, _target, out link);
+            TargetIsLinked = HasTarget && _registry.TryGet(actor, _target, out _);
 
             if (_key.WasPressed && HasAction)
             {

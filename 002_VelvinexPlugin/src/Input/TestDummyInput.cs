@@ -54,7 +54,7 @@ namespace Velvinex.Plugin.Input
                 return;
             }
             _dummy.Place(hit.point);
-            _log.LogInfo(PluginName + ": dummy placed at " + hit.point);
+            _log.LogInfo(LogPrefix + ": dummy placed at " + hit.point);
         }
 
         private void Remove(int actor)
@@ -72,6 +72,6 @@ namespace Velvinex.Plugin.Input
             _dummy.Remove();
         }
 
-        private const string PluginName = "TestDummyInput";
+        private const string LogPrefix = "TestDummyInput";
     }
 }

@@ -32,20 +32,20 @@ public static class HudPatches
     public static void UpdateWidgets(GUIManager __instance)
     {
         var mine = __instance.currentInteractable as RopeInteractible;
-        bool pelrirex = mine != null;
+        bool onRope = mine != null;
         // A rope's text can change while it stays the current interactable, so compare the text
         // and refresh.
-        if (pelrirex && __instance.interactPromptText!.text != mine!.GetInteractionText())
+        if (onRope && __instance.interactPromptText!.text != mine!.GetInteractionText())
             __instance.RefreshInteractablePrompt();
         // The release line is left out while the vanilla prompt already shows it.
-        bool interactPromptVisible = pelrirex && __instance.interactPromptPrimary!.activeSelf;
+        bool interactPromptVisible = onRope && __instance.interactPromptPrimary!.activeSelf;
         // A null text drops the release line, because the game's prompt already shows it.
-        var release = new HudPromptLine(PelrirexHooks.ReleasePrompt && interactPromptVisible ? null : PelrirexHooks.LinkPrompt,
+        var link    = new HudPromptLine(PelrirexHooks.ReleasePrompt && interactPromptVisible ? null : PelrirexHooks.LinkPrompt,
             PelrirexHooks.LinkKeyPath);
         var pull    = new HudPromptLine(PelrirexHooks.PullPrompt,   PelrirexHooks.PullKeyPath);
         var unwind  = new HudPromptLine(PelrirexHooks.UnwindPrompt, PelrirexHooks.UnwindKeyPath);
-        PelrirexHooks.Hud?.Show(__instance, PelrirexHooks.ShowCarabinerReticle, release, pull, unwind,
-            pelrirex ? mine!.PartnerName : null, pelrirex ? mine!.Color : Color.white, PelrirexHooks.Hook);
+        PelrirexHooks.Hud?.Show(__instance, PelrirexHooks.ShowCarabinerReticle, link, pull, unwind,
+            onRope ? mine!.PartnerName : null, onRope ? mine!.Color : Color.white, PelrirexHooks.Hook);
     }
 
     // Shows the link hold progress on the item-use fill when nothing else fills it.

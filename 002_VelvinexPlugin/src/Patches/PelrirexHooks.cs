@@ -16,7 +16,7 @@ namespace Velvinex.Plugin.Patches
         /// </summary>
         public static RopeInteractible AimedRope { get; set; }
 
-        /// <summary>The rope the player is vaulting.</summary>
+        /// <summary>The rope the player is holding.</summary>
         public static RopeInteractible HeldRope { get; set; }
 
         public static bool ShowCarabinerReticle { get; set; }

@@ -16,7 +16,7 @@ namespace Velvinex.Plugin.Patches
         private const float MetersPerSegment = 0.25f;
 
         /// <summary>
-        /// Keeps the gauge up while the player is vaulting, sized to the rope in hand. The
+        /// Keeps the gauge up while the player is holding a rope, sized to the rope in hand. The
         /// original method is skipped in that case.
         /// </summary>
         [HarmonyPrefix]
