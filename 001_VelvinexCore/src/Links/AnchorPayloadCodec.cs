@@ -21,7 +21,7 @@ namespace Velvinex.Core.Links
         /// <summary>
         /// Round-trip format, so each float parses back to the value that was encoded.
         /// </summary>
-        private const string Number = "R";
+        private const string RoundTrip = "R";
 
         public string KeyOf(int owner) => KeyPrefix + owner.ToString(CultureInfo.InvariantCulture);
 
@@ -45,7 +45,7 @@ namespace Velvinex.Core.Links
             // Order is position, forward, up, each X,Y,Z. TryDecode reads the same order.
             var encoded = new string[Fields];
             for (var i = 0; i < Fields; i++)
-                encoded[i] = values[i].ToString(Number, CultureInfo.InvariantCulture);
+                encoded[i] = values[i].ToString(RoundTrip, CultureInfo.InvariantCulture);
             return string.Join(Separator.ToString(), encoded);
         }
 

@@ -49,17 +49,17 @@ namespace Velvinex.Core.Physics
             // passes through unchanged.
             if (StuckFor < StuckSeconds ||
                 !obstacles.TryHit(center, center + pullDirection * ProbeDistance, ProbeRadius,
-                    out _, out var wall))
+                    out _, out var normal))
                 return pull;
 
             // A pull that does not drive into the wall (dot with the normal >= 0) is left alone.
-            var outward = Vector3.Dot(pull, wall);
+            var outward = Vector3.Dot(pull, normal);
             if (outward >= 0f) return pull;
 
             IsPushing = true;
             // Example: pull (0,0,2) with normal (0,0,-1) gives outward -2. The into-wall part
             // cancels to zero, leaving only normal * push.
-            return pull - wall * outward + wall * push;
+            return pull - normal * outward + normal * push;
         }
     }
 }

@@ -46,8 +46,8 @@ namespace Velvinex.Core.Physics
 
             // The lip must sit between 0.5 below and 1.5 above the centre. Example: a lip 2 above
             // resets the timer. The speed check uses the whole velocity, not just one axis.
-            var fromGround = lip.Y - center.Y;
-            if (fromGround > MaxLipHeight || fromGround < MinLipHeight ||
+            var lipHeight = lip.Y - center.Y;
+            if (lipHeight > MaxLipHeight || lipHeight < MinLipHeight ||
                 velocity.Length() > StuckSpeed)
             {
                 StuckFor = 0f;

@@ -31,8 +31,8 @@ namespace Velvinex.Core.Physics
 
             // Counts the other bracing members of the connected group. Example: GroupBonus 0.2
             // with two others scales the leak by 0.64.
-            var brothers = CountBracingInGroup(actor, links) - 1;
-            var bonus = MathF.Pow(1f - _settings.GroupBonus, brothers);
+            var others = CountBracingInGroup(actor, links) - 1;
+            var bonus = MathF.Pow(1f - _settings.GroupBonus, others);
 
             // The buffers are reused by every call, so this class is not for concurrent use.
             _visited.Clear();

@@ -17,7 +17,7 @@ namespace Velvinex.Core.Visual
         {
             // hitDistance stays float.MaxValue when nothing is hit.
             hitDistance = float.MaxValue;
-            var handled = false;
+            var found = false;
             // Squared gaps are compared, so no square root is taken per segment.
             var tolerableGapSquared = tolerance * tolerance;
 
@@ -32,10 +32,10 @@ namespace Velvinex.Core.Visual
                     rayDistance >= hitDistance) continue;
 
                 hitDistance = rayDistance;
-                handled = true;
+                found = true;
             }
 
-            return handled;
+            return found;
         }
 
         private void ClosestBetweenRayAndSegment(

@@ -4,7 +4,7 @@ using System.Numerics;
 
 namespace Velvinex.Core.Visual
 {
-    // Style-1 sag, measured from the wrap path. Each chord between contacts owns a
+    // Sag, measured from the wrap path. Each chord between contacts owns a
     // length-proportional share of the bones and sags by the parabola depth that fits its
     // own material into its chord, along the part of down that is sideways to the chord.
     public sealed class RopeSag
@@ -113,8 +113,8 @@ namespace Velvinex.Core.Visual
                 var sagged = on + sideways * (depth * PeakFactor * fraction * (1f - fraction));
                 // A sag point that would pass through an obstacle is placed one radius off the
                 // surface that was hit.
-                if (obstacles != null && obstacles.TryHit(on, sagged, radius, out var wall, out var normal))
-                    sagged = wall + normal * radius;
+                if (obstacles != null && obstacles.TryHit(on, sagged, radius, out var hit, out var normal))
+                    sagged = hit + normal * radius;
 
                 points.Add(sagged);
                 // sin(πf) tapers freedom to zero toward both contacts.

@@ -234,16 +234,16 @@ namespace Velvinex.Core.Visual
             if (ContactCount == 0) return;
             var last = _points.Count - 1;
             // The lower endpoint is chosen; on a tie the start counts as lower.
-            var deck = _points[0].Y <= _points[last].Y;
-            var end = deck ? 0 : last;
-            var lip = deck ? 1 : last - 1;
+            var startIsLower = _points[0].Y <= _points[last].Y;
+            var end = startIsLower ? 0 : last;
+            var lip = startIsLower ? 1 : last - 1;
             if (ContactCount < MaxContacts && TryFindLipEdge(_points[end], _points[lip], radius, obstacles, out var edge))
             {
                 // The new contact goes between the lower endpoint and its neighbour.
-                Split(deck ? 1 : last, edge);
+                Split(startIsLower ? 1 : last, edge);
                 // After the insert, lip indexes the new contact: index 1 at the start side, or the
                 // point just before the end.
-                lip = deck ? 1 : _points.Count - 2;
+                lip = startIsLower ? 1 : _points.Count - 2;
             }
 
             Tighten(lip, radius, obstacles);
@@ -317,7 +317,7 @@ namespace Velvinex.Core.Visual
             if (sliding <= ClimbFriction * vertical) return false;
 
             // Legs are checked at half the radius here, which is looser than in IsSeatClear.
-            var guard = radius * 0.5f;
+            var guard = radius * ClimbClearance;
             return !obstacles.TryHit(_points[index - 1], candidate, guard, out _, out _) &&
                    !obstacles.TryHit(candidate, _points[index + 1], guard, out _, out _);
         }
@@ -397,18 +397,18 @@ namespace Velvinex.Core.Visual
             var flow = Math.Clamp(SlackFlowRate * deltaTime, 0f, 1f);
             for (var i = 1; i < _points.Count - 1; i++)
             {
-                var inward = i - 1;
-                if (IsTaut(inward) && IsTaut(i)) continue;
-                var firstChord = Chord(inward);
+                var before = i - 1;
+                if (IsTaut(before) && IsTaut(i)) continue;
+                var firstChord = Chord(before);
                 var secondChord = Chord(i);
                 var totalChord = firstChord + secondChord;
                 if (totalChord < float.Epsilon) continue;
-                var sum = _materials[inward] + _materials[i];
+                var sum = _materials[before] + _materials[i];
                 // For example, chords 3 and 1 sharing 6 of material aim for 4.5 and 1.5. The
                 // pair's sum is unchanged.
                 var target = sum * firstChord / totalChord;
-                var moved = (target - _materials[inward]) * flow;
-                _materials[inward] += moved;
+                var moved = (target - _materials[before]) * flow;
+                _materials[before] += moved;
                 _materials[i] -= moved;
             }
         }
@@ -522,7 +522,7 @@ namespace Velvinex.Core.Visual
                 outward = offset.LengthSquared() > float.Epsilon ? Vector3.Normalize(offset) : normal;
             }
 
-            var candidate = hit + outward * (radius * 2f);
+            var candidate = hit + outward * (radius * ContactLift);
             contact = obstacles.Resolve(candidate, candidate, radius * 2f);
             return true;
         }
@@ -531,7 +531,7 @@ namespace Velvinex.Core.Visual
         {
             // New contacts closer than twice the radius to either neighbour are refused, which
             // also ends the wrap loop.
-            var gap = radius * 2f;
+            var gap = radius * MinGap;
             return Vector3.Distance(contact, _points[before]) < gap ||
                    Vector3.Distance(contact, _points[after]) < gap;
         }
