@@ -24,10 +24,6 @@ public sealed class RopeForces
 {
     /// <summary>Height of a player's rope end above the floor; an anchor's end sits on the floor.</summary>
     private const float HandsAboveFloor = 1f;
-    /// <summary>
-    /// Actor number under which the test dummy appears in links.
-    /// </summary>
-    private const int DummyActor = -1000000;
 
     private readonly LinkRegistry _registry;
     private readonly StabilityResolver _stability;
@@ -165,14 +161,14 @@ public sealed class RopeForces
     {
         if (!dummy.IsPlaced) return;
 
-        var stability = _stability.Resolve(DummyActor, _registry.Links);
+        var stability = _stability.Resolve(TestDummy.Actor, _registry.Links);
         var total = Vector3.zero;
 
         foreach (var link in _registry.Links)
         {
-            if (!link.Contains(DummyActor)) continue;
+            if (!link.Contains(TestDummy.Actor)) continue;
             // The dummy always uses the player solver and is never snapped.
-            total += _tension.Solve(_ropes.SpanFor(link, DummyActor), dummy.Velocity.ToNumerics(),
+            total += _tension.Solve(_ropes.SpanFor(link, TestDummy.Actor), dummy.Velocity.ToNumerics(),
                                     _lengths.EffectiveLength(link), stability).ToUnity();
         }
 

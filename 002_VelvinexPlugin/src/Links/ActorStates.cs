@@ -24,12 +24,6 @@ namespace Velvinex.Plugin.Links
     /// </summary>
     public sealed class ActorStates : IFootingSource, IActorLifeSource
     {
-        /// <summary>
-        /// Test dummy id. It is negative, so the actor &gt; 0 checks below treat it as a
-        /// non-player.
-        /// </summary>
-        private const int DummyActor = -1000000;
-
         private readonly CharacterDirectory _characters;
         private readonly AnchorBoard _anchors;
         private readonly SpoolProps _spools;
@@ -55,7 +49,7 @@ namespace Velvinex.Plugin.Links
                 return Footing.Standing;
             }
 
-            if (actor == DummyActor)
+            if (actor == TestDummy.Actor)
             {
                 // The dummy can only be standing or airborne. It never climbs or passes out.
                 return _dummy.IsGrounded ? Footing.Standing : Footing.Airborne;
@@ -105,7 +99,7 @@ namespace Velvinex.Plugin.Links
                 return _anchors.TryGetRopePoint(actor, out point);
             }
 
-            if (actor == DummyActor)
+            if (actor == TestDummy.Actor)
             {
                 // An unplaced dummy gives zero and false.
                 point = _dummy.IsPlaced ? _dummy.RopePoint : Vector3.zero;

@@ -105,8 +105,7 @@ public sealed class AnchorVisuals
         // The hook is parented to the preview and given the coil's pose relative to the solid
         // prefab's root, so it sits where it would on a solid anchor.
         GameObject hook = UnityEngine.Object.Instantiate(solid.normalPart, anchor.transform);
-        Transform hookTransform = hook.transform;
-        hookTransform.SetLocalPositionAndRotation(
+        hook.transform.SetLocalPositionAndRotation(
             solidRoot.InverseTransformPoint(solidCoil.position),
             Quaternion.Inverse(solidRoot.rotation) * solidCoil.rotation);
         hook.SetActive(true);

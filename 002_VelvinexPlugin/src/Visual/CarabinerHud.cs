@@ -158,18 +158,18 @@ public sealed class CarabinerHud
 
     /// <summary>The pull prompt in its own place; the unwind prompt to its right, only while
     /// both have text.</summary>
-    private void ShowPair(HudPromptLine line, HudPromptLine side)
+    private void ShowPair(HudPromptLine pull, HudPromptLine unwind)
     {
-        _pullPrompt.Show(line);
+        _pullPrompt.Show(pull);
         // The unwind prompt is shown only when both lines have text. Its position is recomputed on
         // every show, since the pull prompt's width changes with its text.
-        if (line.Text == null || side.Text == null)
+        if (pull.Text == null || unwind.Text == null)
         {
             _unwindPrompt.Hide();
             return;
         }
 
-        _unwindPrompt.Show(side);
+        _unwindPrompt.Show(unwind);
         _unwindPrompt.PlaceRightOf(_pullPrompt, PairGap);
     }
 

@@ -16,10 +16,10 @@ public static class HudPlacement
         anchorLast.ForceMeshUpdate();
         movedFirst.ForceMeshUpdate();
         // Text bounds are local to each text, so both are brought into world space.
-        float betweenRight = anchorLast.transform.TransformPoint(anchorLast.textBounds.max).x;
-        float betweenLeft = movedFirst.transform.TransformPoint(movedFirst.textBounds.min).x;
+        float anchorRight = anchorLast.transform.TransformPoint(anchorLast.textBounds.max).x;
+        float movedLeft = movedFirst.transform.TransformPoint(movedFirst.textBounds.min).x;
         // The gap is in parent units and is scaled to world units. Right edge 500, gap 8 at scale
         // 0.5 and left edge 480 move it by 500 + 4 − 480 = 24.
-        moved.position += Vector3.right * (betweenRight + gap * moved.parent.lossyScale.x - betweenLeft);
+        moved.position += Vector3.right * (anchorRight + gap * moved.parent.lossyScale.x - movedLeft);
     }
 }

@@ -41,7 +41,7 @@ public sealed class LinkBadgeRow
         // Anchored to the avatar's bottom-left corner, growing right and hanging just below it.
         _row.pivot = TopLeft;
         // Hangs 2 units below the avatar's bottom edge.
-        _row.anchoredPosition = new Vector2(0f, -2f);
+        _row.anchoredPosition = new Vector2(0f, -Gap);
         // Width starts at zero, so nothing overlaps before the first Show.
         _row.sizeDelta = new Vector2(0f, IconSize);
         _sprite = sprite;

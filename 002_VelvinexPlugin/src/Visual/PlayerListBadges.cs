@@ -67,7 +67,7 @@ public sealed class PlayerListBadges
             RectTransform kickRect = kick == null ? null : (RectTransform)kick.transform;
             row = new LinkBadgeRow(
                 (RectTransform)slider.m_PlayerUI.playerAvatar.transform,
-                ((Graphic)slider.icon).rectTransform,
+                slider.icon.rectTransform,
                 kickRect,
                 _sprite,
                 material);

@@ -10,13 +10,13 @@ namespace Velvinex.Plugin.Visual;
 public sealed class RopeColliderFilter : IColliderFilter {
   public bool Ignores(Collider collider) {
     int id = collider.GetInstanceID();
-    if (_known.TryGetValue(id, out bool known)) {
-      return known;
+    if (_ignored.TryGetValue(id, out bool ignored)) {
+      return ignored;
     }
 
-    known = IsChest(collider) || collider.GetComponentInParent<ScoutCannon>() != null;
-    _known[id] = known;
-    return known;
+    ignored = IsChest(collider) || collider.GetComponentInParent<ScoutCannon>() != null;
+    _ignored[id] = ignored;
+    return ignored;
   }
 
   public ShellShape ShellOf(Collider collider) {
@@ -31,7 +31,7 @@ public sealed class RopeColliderFilter : IColliderFilter {
   }
 
   public void Clear() {
-    _known.Clear();
+    _ignored.Clear();
     _shells.Clear();
   }
 
@@ -82,7 +82,7 @@ public sealed class RopeColliderFilter : IColliderFilter {
     return collider.GetComponentInParent<Luggage>() != null || collider.GetComponentInParent<MirageLuggage>() != null;
   }
 
-  private readonly System.Collections.Generic.Dictionary<int, bool> _known = new();
+  private readonly System.Collections.Generic.Dictionary<int, bool> _ignored = new();
   private readonly System.Collections.Generic.Dictionary<int, ShellShape> _shells = new();
 
   private const string FoliageMarker = "Foliage";

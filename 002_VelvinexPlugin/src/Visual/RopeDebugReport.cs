@@ -48,9 +48,9 @@ public sealed class RopeDebugReport {
     _lines.Clear();
     // Resolved once and reused for every one of this actor's links.
     float resolved = _stability.Resolve(actor, _registry.Links);
-    Vector3 unity = local.data.avarageVelocity;
+    Vector3 velocity = local.data.avarageVelocity;
 
-    _lines.Add($"ТЫ  actor {actor}  опора {_actors.FootingOf(actor)}  устойчивость {resolved * Percent:0}%  скорость {unity.magnitude:0.0} (верт {unity.y:0.0})  в воздухе {local.data.sinceGrounded:0.00} с  выносливость {local.GetTotalStamina() * Percent:0}%");
+    _lines.Add($"ТЫ  actor {actor}  опора {_actors.FootingOf(actor)}  устойчивость {resolved * Percent:0}%  скорость {velocity.magnitude:0.0} (верт {velocity.y:0.0})  в воздухе {local.data.sinceGrounded:0.00} с  выносливость {local.GetTotalStamina() * Percent:0}%");
     _lines.Add($"язык игры: {(int)LocalizedText.CURRENT_LANGUAGE} {LocalizedText.CURRENT_LANGUAGE}  подсказка «{Data.PelrirexTexts.Grab}»");
     _lines.Add($"уступ: застрял {_ledge.StuckFor:0.00} с{(_ledge.IsPushing ? "  ОТТАЛКИВАНИЕ" : string.Empty)}");
     _lines.Add($"на край: застрял {_mantle.StuckFor:0.00} с{(_mantle.IsPushing ? $"  ТОЛКАЮ к точке ({_mantle.Target.X:0.0}, {_mantle.Target.Y:0.0}, {_mantle.Target.Z:0.0})" : string.Empty)}");
@@ -63,7 +63,7 @@ public sealed class RopeDebugReport {
         continue;
       }
 
-      AddOwnLink(link, actor, resolved, unity);
+      AddOwnLink(link, actor, resolved, velocity);
     }
 
     return _lines;
@@ -89,7 +89,7 @@ public sealed class RopeDebugReport {
     _lines.Add($"   на тебя: нагрузка {load:0.0}/{cap:0}{(overCap ? " ПОТОЛОК" : string.Empty)}  тяга с учётом устойчивости {need:0.0}");
 
     // Anchor partners have no stability or reel figures, so the block stops after the local load.
-    if (AnchorActors.IsAnchor(partner)) {
+    if (anchor) {
       return;
     }
 
@@ -115,7 +115,7 @@ public sealed class RopeDebugReport {
     }
 
     // Checked before the room lookup because no room player has this number.
-    if (actor == DummyActor) {
+    if (actor == TestDummy.Actor) {
       return DummyName;
     }
 
@@ -139,7 +139,6 @@ public sealed class RopeDebugReport {
   private readonly List<string> _lines = new();
 
   private const float Percent = 100f;
-  private const int DummyActor = -1000000;
   private const string AnchorName = "крюк";
   private const string DummyName = "капсула";
   private const string UnknownName = "?";

@@ -79,7 +79,7 @@ public sealed class RopePresenterPool {
 
   public void Render(float deltaTime) {
     // The count includes ropes hidden this frame, so segmentation budgets over all presenters.
-    int live = _presenters.Count;
+    int ropeCount = _presenters.Count;
     foreach (RopePresenter presenter in _presenters.Values) {
       RopeLink link = presenter.Link;
       // If either end can't be located, the rope is hidden and skipped this frame.
@@ -94,7 +94,7 @@ public sealed class RopePresenterPool {
       // Full collision while on screen or when the midpoint is within 40 units of the camera, that
       // is, squared distance under 1600.
       bool detailed = presenter.IsVisible || IsNearView((start + end) * Midpoint);
-      presenter.Tick(start, end, state, _segmentation.Count(length, live), deltaTime, _config.Thickness.Value, _obstacles, detailed);
+      presenter.Tick(start, end, state, _segmentation.Count(length, ropeCount), deltaTime, _config.Thickness.Value, _obstacles, detailed);
       presenter.Render(LeadOf(link.First), LeadOf(link.Second));
     }
   }

@@ -122,7 +122,7 @@ public sealed class SpoolProps(Transform root, VanillaRopeSpool spool,
     {
         var original = spool.Spool;
         // Measured on the original, because the copy leaves out the hand points.
-        var visual = GripCenter(original.transform);
+        var gripCenter = GripCenter(original.transform);
         Transform? wheel = null, ropeStart = null, ropeBase = null;
         // CopyVisual fills this list as it recurses; clear it so a rebuild starts empty.
         _renderers.Clear();
@@ -133,7 +133,7 @@ public sealed class SpoolProps(Transform root, VanillaRopeSpool spool,
         copy.SetActive(false);
         var prop = copy.AddComponent<SpoolProp>();
         // Marker transforms that sit under a hand point are not copied and stay null.
-        prop.Initialize(wheel!, ropeStart!, ropeBase!, visual, _renderers.ToArray());
+        prop.Initialize(wheel!, ropeStart!, ropeBase!, gripCenter, _renderers.ToArray());
         return prop;
     }
 
