@@ -1,7 +1,6 @@
 using Velvinex.Core.Data;
 using Velvinex.Core.Links;
 using Velvinex.Core.Physics;
-using Velvinex.Plugin.Links;
 using Velvinex.Plugin.Visual;
 using UnityEngine;
 

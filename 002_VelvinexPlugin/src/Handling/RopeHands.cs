@@ -2,7 +2,6 @@ using Velvinex.Core.Data;
 using Velvinex.Core.Interaction;
 using Velvinex.Core.Links;
 using Velvinex.Plugin.Links;
-using UnityEngine;
 
 namespace Velvinex.Plugin.Handling;
 

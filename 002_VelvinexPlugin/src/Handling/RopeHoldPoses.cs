@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Velvinex.Core.Data;
 using Velvinex.Core.Links;
 using Velvinex.Plugin.Links;
-using UnityEngine;
 
 namespace Velvinex.Plugin.Handling;
 

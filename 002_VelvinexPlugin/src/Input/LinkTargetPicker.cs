@@ -1,7 +1,6 @@
 using UnityEngine;
 using Velvinex.Plugin.Data;
 using Velvinex.Plugin.Links;
-using Velvinex.Unity;
 
 namespace Velvinex.Plugin.Input
 {

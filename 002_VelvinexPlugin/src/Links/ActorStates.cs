@@ -1,20 +1,6 @@
-using BepInEx.Logging;
-using HarmonyLib;
-using ExitGames.Client.Photon;
-using Photon.Pun;
-using Photon.Realtime;
 using Velvinex.Core.Data;
-using Velvinex.Core.Links;
-using Velvinex.Plugin.Data;
-using Velvinex.Plugin.Handling;
-using Velvinex.Plugin.Patches;
 using Velvinex.Plugin.Visual;
-using Velvinex.Plugin;
 using UnityEngine;
-using UnityEngine.Animations;
-using UnityEngine.Animations.Rigging;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace Velvinex.Plugin.Links
 {

@@ -1,4 +1,3 @@
-using Velvinex.Unity;
 using UnityEngine;
 
 namespace Velvinex.Plugin.Links

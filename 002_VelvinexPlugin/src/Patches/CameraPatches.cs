@@ -1,11 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using Velvinex.Plugin.Data;
-using Velvinex.Plugin.Handling;
-using Velvinex.Plugin.Input;
-using Velvinex.Plugin.Links;
-using Velvinex.Plugin.Visual;
-using Velvinex.Core.Links;
 
 namespace Velvinex.Plugin.Patches;
 

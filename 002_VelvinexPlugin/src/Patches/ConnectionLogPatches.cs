@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Velvinex.Plugin.Data;
 
 namespace Velvinex.Plugin.Patches;
 

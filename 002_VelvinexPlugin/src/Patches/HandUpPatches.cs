@@ -1,5 +1,4 @@
 using HarmonyLib;
-using UnityEngine;
 using Velvinex.Plugin.Links;
 
 namespace Velvinex.Plugin.Patches;

@@ -1,7 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using Velvinex.Plugin.Data;
-using Velvinex.Plugin.Handling;
 
 namespace Velvinex.Plugin.Patches;
 

@@ -1,10 +1,6 @@
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
-using Velvinex.Plugin.Data;
 using Velvinex.Plugin.Handling;
-using Velvinex.Plugin.Links;
 using Velvinex.Plugin.Visual;
 
 namespace Velvinex.Plugin.Patches;

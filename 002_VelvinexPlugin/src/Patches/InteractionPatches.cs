@@ -1,6 +1,4 @@
 using HarmonyLib;
-using Velvinex.Plugin.Data;
-using Velvinex.Plugin.Handling;
 
 namespace Velvinex.Plugin.Patches;
 

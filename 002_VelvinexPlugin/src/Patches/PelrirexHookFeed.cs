@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Velvinex.Plugin.Data;
 using Velvinex.Plugin.Handling;
 using Velvinex.Plugin.Input;

@@ -1,8 +1,4 @@
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
-using Velvinex.Plugin.Data;
-using Velvinex.Plugin.Links;
 
 namespace Velvinex.Plugin.Patches;
 

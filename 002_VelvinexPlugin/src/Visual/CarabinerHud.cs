@@ -1,7 +1,6 @@
 using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
-using Velvinex.Plugin.Patches;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using BepInEx.Logging;
 using Peak.UI;
 using Velvinex.Plugin.Links;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Velvinex.Plugin.Visual;
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Velvinex.Core.Data;
 using Velvinex.Core.Interaction;
 using Velvinex.Core.Links;
