@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Velvinex.Tests.Jobs;
 
-/// <summary>Jobs 10 (anchor), 19 (carabiner sounds) and 21 (debug tools), played from the plugin's start.</summary>
+/// <summary>The anchor, the carabiner sounds and the debug tools, played from the plugin's start.</summary>
 public sealed class AnchorSoundDebugTests : PlayTest
 {
     private const string AnchorKey = "<Keyboard>/h";
@@ -22,7 +22,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
     private static readonly Vector3 Ground = new Vector3(0f, 0f, 3f);
     private static readonly Vector3 HookAbovePlacement = new Vector3(0f, 0.4f, 0f);
 
-    // ---- job 10: anchor ----
+    // ---- anchor ----
 
     [Fact]
     public void AnchorKeyAimsAGhostPlacesTheAnchorAndDropsIt()
@@ -169,7 +169,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Assert.False(RoomProperties.ContainsKey("rkb.anchor.2"));
     }
 
-    // ---- job 19: sounds ----
+    // ---- sounds ----
 
     [Fact]
     public void TieAndUntieClickWhereTheRopeIs()
@@ -213,7 +213,7 @@ public sealed class AnchorSoundDebugTests : PlayTest
         Near(hook, Sounds()[1].Position);
     }
 
-    // ---- job 21: debug tools ----
+    // ---- debug tools ----
 
     [Fact]
     public void DummyKeyPlacesATieableDummyRopesPushAndTheOverlayReports()

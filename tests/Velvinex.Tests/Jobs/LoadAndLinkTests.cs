@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace Velvinex.Tests.Jobs;
 
-/// <summary>Jobs 1 (load), 2 (tie / untie), 3 (grab / release) and 22 (death).</summary>
+/// <summary>Load, tie / untie, grab / release, and the untie on death.</summary>
 public sealed class LoadAndLinkTests : PlayTest
 {
     private const string Tied12 = "rkb.link.1.2";

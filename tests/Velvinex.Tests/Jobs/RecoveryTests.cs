@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Velvinex.Tests.Jobs;
 
-/// <summary>Jobs 7, 8, 9 and 18: hang recovery, knockdown, auto hand-up, the steadied and lagging camera.</summary>
+/// <summary>Hang recovery, knockdown, auto hand-up, the steadied and lagging camera.</summary>
 public sealed class RecoveryTests : PlayTest
 {
     private const string Link = "rkb.link.1.2";
@@ -64,7 +64,7 @@ public sealed class RecoveryTests : PlayTest
     // ---- one test per job ----
 
     [Fact]
-    public void Job7_HangingOnTautRope_StandsUpAfterHangSeconds_AtOnceWhenHeld()
+    public void HangingOnTautRope_StandsUpAfterHangSeconds_AtOnceWhenHeld()
     {
         Setting<float>("Recovery", "HangRecoverySeconds").Value = 1f;
         Dangle();
@@ -82,7 +82,7 @@ public sealed class RecoveryTests : PlayTest
     }
 
     [Fact]
-    public void Job8_YankFasterThanKnockdownSpeed_KnocksLocalDown()
+    public void YankFasterThanKnockdownSpeed_KnocksLocalDown()
     {
         var mate = AddTeammate(2, new Vector3(0f, 0f, 2.5f));
         TieFromMate();
@@ -93,7 +93,7 @@ public sealed class RecoveryTests : PlayTest
     }
 
     [Fact]
-    public void Job9_ReelingInFallenTeammateInReach_LetsGoAndHelpsUp()
+    public void ReelingInFallenTeammateInReach_LetsGoAndHelpsUp()
     {
         var mate = TiedAndHolding(2.5f);
         mate.Fall(5f, 0f);
@@ -104,7 +104,7 @@ public sealed class RecoveryTests : PlayTest
     }
 
     [Fact]
-    public void Job18_Tied_CameraSteadiedWhileHanging_LagsAndCatchesUp()
+    public void Tied_CameraSteadiedWhileHanging_LagsAndCatchesUp()
     {
         var mate = Dangle();
         GamefeelHandler.instance.rotation = new Vector3(20f, 0f, 0f);

@@ -9,7 +9,7 @@ using Xunit;
 namespace Velvinex.Tests.Jobs;
 
 /// <summary>
-/// Jobs 4 to 6: reeling the held rope, the rope's forces on the local player and the dummy, and the rescue while a
+/// Reeling the held rope, the rope's forces on the local player and the dummy, and the rescue while a
 /// teammate pulls. The teammates tie and hold through the room as their clients do.
 /// </summary>
 public sealed class ReelAndForceTests : PlayTest
@@ -45,7 +45,7 @@ public sealed class ReelAndForceTests : PlayTest
 
     private float Speed => Local.data.avarageVelocity.magnitude;
 
-    // ---- Job 4: reel ----
+    // ---- reel ----
 
     [Fact]
     public void ReelPullScrollAndUnwindMoveTheHeldEndPublishedAtMostTenTimesASecond()
@@ -125,7 +125,7 @@ public sealed class ReelAndForceTests : PlayTest
         Assert.Equal(0f, OwnReel);
     }
 
-    // ---- Job 5: rope forces ----
+    // ---- rope forces ----
 
     [Fact]
     public void ForcesATautRopePullsTheCharacterTowardThePartner()
@@ -225,7 +225,7 @@ public sealed class ReelAndForceTests : PlayTest
         Assert.True(Local.data.isGrounded);
     }
 
-    // ---- Job 6: rescue ----
+    // ---- rescue ----
 
     /// <summary>Stuck, electrified and bleeding, with a teammate tied at the distance, holding its end or not.</summary>
     private CharacterAfflictions AfflictedAndTied(float distance, bool mateHolds)

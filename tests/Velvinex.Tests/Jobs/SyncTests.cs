@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Velvinex.Tests.Jobs;
 
-/// <summary>Jobs 11-13: links, rope paths and builds kept in step with the room the other players write to.</summary>
+/// <summary>Links, rope paths and builds kept in step with the room the other players write to.</summary>
 public sealed class SyncTests : PlayTest
 {
     private const string Link12 = "rkb.link.1.2";
@@ -68,7 +68,7 @@ public sealed class SyncTests : PlayTest
         Session.Run(0.2f);
     }
 
-    // Job 11: a teammate's tie arrives; when the teammate leaves, the host unties it and later sweeps the key away.
+    // A teammate's tie arrives; when the teammate leaves, the host unties it and later sweeps the key away.
     [Fact]
     public void TeammateTiesThenLeaves_HostUntiesAndSweepsTheKeys()
     {
@@ -90,7 +90,7 @@ public sealed class SyncTests : PlayTest
         Assert.False(RoomProperties.ContainsKey(End12Of2));
     }
 
-    // Job 12: the owner (lower actor) of a shared rope sends its changing path, at most ten times a second.
+    // The owner (lower actor) of a shared rope sends its changing path, at most ten times a second.
     [Fact]
     public void OwnerSendsItsChangingPathAtMostTenTimesASecond()
     {
@@ -112,7 +112,7 @@ public sealed class SyncTests : PlayTest
         Assert.True(SentLength() < 15f); // the teammate's reel of 6 has reached the rope
     }
 
-    // Job 13: another build in the room is warned in the log and the game's connection log, once.
+    // Another build in the room is warned in the log and the game's connection log, once.
     [Fact]
     public void AnotherBuildIsWarnedOnce()
     {

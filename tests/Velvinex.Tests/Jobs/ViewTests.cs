@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace Velvinex.Tests.Jobs;
 
-/// <summary>Jobs 14 (rope rendering), 15 (spool props and poses), 16 (HUD), 17 (player list badges), 20 (config window).</summary>
+/// <summary>Rope rendering, spool props and poses, the HUD, player list badges and the config window.</summary>
 public sealed class ViewTests : PlayTest
 {
     private const string PullKey = "<Keyboard>/r";
